@@ -1,0 +1,7 @@
+namespace BroadcastPlayout.RemoteControl.Models
+{
+    public sealed record TriggerCommand(
+        TriggerCommandType Type,
+        string? ClipId = null
+    );
+}

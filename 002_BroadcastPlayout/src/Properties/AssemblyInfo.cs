@@ -1,0 +1,6 @@
+namespace BroadcastPlayout.Properties
+{
+    internal class AssemblyInfo
+    {
+    }
+}
