@@ -203,7 +203,7 @@ namespace BroadcastPlayout
 
                 // Heavy work off the UI thread
                 var waveform = await Task.Run(() =>
-                    WaveformBuilder.Build(_filePath, peakPoints: 1600, maxCrossings: 100000, strideSamples: 8)
+                    WaveformBuilder.Build(_filePath, targetPoints: 1600, maxZeroCrossings: 100000, zeroStrideFrames: 8)
                 );
 
                 WaveView.Peaks = waveform.Peaks;
