@@ -20,9 +20,6 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 
 namespace BroadcastPlayout
 {
@@ -32,7 +29,7 @@ namespace BroadcastPlayout
     {
       if (!_playlistActive || string.IsNullOrWhiteSpace(_playlistTabName))
       {
-        StopPlaylist(clearState: false);
+        StopPlaylist(stopAudioAlso: false);
         return;
       }
 
@@ -40,7 +37,7 @@ namespace BroadcastPlayout
         string.Equals(t.Name, _playlistTabName, StringComparison.OrdinalIgnoreCase));
       if (tab == null)
       {
-        StopPlaylist(clearState: false);
+        StopPlaylist(stopAudioAlso: false);
         return;
       }
 
@@ -48,7 +45,7 @@ namespace BroadcastPlayout
       // playing running.
       if (tab.Clips == null || tab.Clips.Count == 0)
       {
-        StopPlaylist(clearState: false);
+        StopPlaylist(stopAudioAlso: false);
         StopPlayback(internalStop: true);
         return;
       }
@@ -68,7 +65,7 @@ namespace BroadcastPlayout
           }
           else
           {
-            StopPlaylist(clearState: false);
+            StopPlaylist(stopAudioAlso: false);
             StopPlayback(internalStop: true);
             return;
           }
@@ -117,7 +114,7 @@ namespace BroadcastPlayout
       }
 
       // Every clip was tried within one pass and none resolved to an existing file.
-      StopPlaylist(clearState: false);
+      StopPlaylist(stopAudioAlso: false);
       StopPlayback(internalStop: true);
     }
 

@@ -19,10 +19,6 @@ using Microsoft.Win32; // ✅ SaveFileDialog / OpenFileDialog
 using NAudio.Codecs;
 using NAudio.Wave;
 using WinForms = System.Windows.Forms;
-using QuestPDF.Fluent;
-using SvgImage = SharpVectors.Converters.SvgImage;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 

@@ -4,10 +4,6 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using QuestPDF.Fluent;
-using QuestPDF.Infrastructure;
-using SharpVectors.Converters;
-using SharpVectors.Renderers.Wpf;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -953,7 +949,7 @@ namespace BroadcastPlayout
 
             // The selection is cleared before selecting all, and the tile that is currently
             // playing is left out so its playing visual is kept.
-            ClearSelection(clearPlayingSelection: true);
+            ClearSelection();
 
             var metas = rt.Panel.Children
                 .OfType<Button>()

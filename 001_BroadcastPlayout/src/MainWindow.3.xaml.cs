@@ -77,7 +77,7 @@ namespace BroadcastPlayout
                 // StopPlayback runs with _stopRequested forced true so its teardown treats this as
                 // a deliberate stop; the flag is reset straight after so the cue, loop and
                 // playlist branches below still see a normal end.
-                StopPlayback(stopHold: true);
+                StopPlayback(internalStop: true);
                 _stopRequested = false;
 
                 // Order of precedence is cue first, then loop, then playlist resume or advance. An
@@ -327,7 +327,7 @@ namespace BroadcastPlayout
                 _programHandle = null;
 
                 if (_playlistActive)
-                    StopPlaylist(keepAutoArmed: false);
+                    StopPlaylist(stopAudioAlso: false);
 
                 // This runs while _stopRequested is still true, so the cue and loop branches in
                 // the advance are skipped. Only the playlist handling can still act.
@@ -339,7 +339,7 @@ namespace BroadcastPlayout
                 {
                     _programHandle?.Stop();
                     _programHandle = null;
-                    if (_playlistActive) StopPlaylist(keepAutoArmed: false);
+                    if (_playlistActive) StopPlaylist(stopAudioAlso: false);
                     AdvanceAfterPlaybackEnded();
                 }
                 catch { }
@@ -430,7 +430,7 @@ namespace BroadcastPlayout
                 rt.LoadedCount = 0;
 
                 if (rt.PendingFiles != null && rt.PendingFiles.Count > 0)
-                    LoadMoreTilesForTab(rt, initialChunk: 60);
+                    LoadMoreTilesForTab(rt, batchSize: 60);
             }
         }
 
@@ -791,7 +791,7 @@ namespace BroadcastPlayout
             }
             else
             {
-                StopPlayback(stopHold: false);
+                StopPlayback();
             }
         }
 

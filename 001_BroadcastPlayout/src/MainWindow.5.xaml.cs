@@ -330,7 +330,7 @@ namespace BroadcastPlayout
 			StopAllSfx();
 			// Full stop
 			if (_playlistActive)
-				StopPlaylist(returnToStart: false);
+				StopPlaylist(stopAudioAlso: false);
 
 			FadeOutAndStopNow();
 			UpdateTransportButtons();

@@ -364,7 +364,7 @@ namespace BroadcastPlayout
             else
             {
                 // A press outside any tile clears the selection and any pending drag.
-                ClearSelection(refresh: true);
+                ClearSelection();
                 _dragButton = null;
                 _dragMeta = null;
                 _dragPanel = null;

@@ -28,9 +28,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using WpfShapes = System.Windows.Shapes;
 using DIPath = System.IO.Path;
 using Path = System.IO.Path;
@@ -275,7 +272,7 @@ namespace BroadcastPlayout
             // ShowTransportControls value is.
             if (!hasSavedLayout)
             {
-                ApplyTransportVisibility(visible: false);
+                ApplyTransportVisibility(show: false);
             }
             else
             {
@@ -1025,7 +1022,7 @@ namespace BroadcastPlayout
                     e.Handled = true;
                     // The playlist is stopped without audio first, then the fade-out stops the
                     // sound, so the playlist does not move on to the next clip.
-                    StopPlaylist(stopAudio: false);
+                    StopPlaylist(stopAudioAlso: false);
                     FadeOutAndStopNow(); // existing legacy stop
 
                     return;

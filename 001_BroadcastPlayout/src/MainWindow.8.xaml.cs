@@ -818,7 +818,7 @@ namespace BroadcastPlayout
                         // Resetting the loaded count forces the tab's tiles to be rebuilt from the
                         // first batch in its new mode.
                         if (_tabs.TryGetValue(tabName, out var rt))
-                            rt.UiLoadedCount = 0;
+                            rt.LoadedCount = 0;
 
                         MarkLayoutDirty();
                         ResetAllTabsUiAndLoadFirstBatch();
@@ -836,7 +836,7 @@ namespace BroadcastPlayout
                         tab.Loop = miLoop.IsChecked;
 
                         if (_tabs.TryGetValue(tabName, out var rt))
-                            rt.UiLoadedCount = 0;
+                            rt.LoadedCount = 0;
 
                         MarkLayoutDirty();
                         ResetAllTabsUiAndLoadFirstBatch();
@@ -865,7 +865,7 @@ namespace BroadcastPlayout
                             tab.Loop = false;
 
                         if (_tabs.TryGetValue(tabName, out var rt))
-                            rt.UiLoadedCount = 0;
+                            rt.LoadedCount = 0;
 
                         MarkLayoutDirty();
                         ResetAllTabsUiAndLoadFirstBatch();

@@ -18,8 +18,6 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using PdfColors = QuestPDF.Helpers.Colors;
-using QPageSizes = QuestPDF.Helpers.PageSizes;
 using TabCardColor = System.Windows.Media.Color;
 using TabCardSize = System.Windows.Size;
 using WpfSize = System.Windows.Size;
@@ -752,7 +750,7 @@ namespace BroadcastPlayout
                         _rangeAnchorMeta = meta;
                         _rangeAnchorTab = tabName;
 
-                        ClearSelection(refreshVisuals: false);
+                        ClearSelection(resetRangeAnchor: false);
                         AddToSelection(meta);
 
                         e.Handled = true;
@@ -940,7 +938,7 @@ namespace BroadcastPlayout
 
             // request stop for the currently playing one
             _stopRequested = true;
-            StopPlayback(immediate: true);
+            StopPlayback();
 
             // clear stop flag for this new playback
             _stopRequested = false;
@@ -1151,7 +1149,7 @@ namespace BroadcastPlayout
             RefreshUpNextUI();
 
             if (stopAudioAlso)
-                StopPlayback(immediate: true);
+                StopPlayback();
 
             UpdateTransportButtons();
         }

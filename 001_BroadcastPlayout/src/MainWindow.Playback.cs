@@ -51,7 +51,7 @@ namespace BroadcastPlayout
 
             if (_output == null || _reader == null)
             {
-                StopPlayback(clearSelection: true);
+                StopPlayback();
                 return;
             }
 
@@ -84,12 +84,12 @@ namespace BroadcastPlayout
                 }
 
                 // Playback is always stopped at the end, even if the last step left some volume.
-                StopPlayback(clearSelection: true);
+                StopPlayback(internalStop: true);
             }
             catch
             {
                 // fallback: always stop even if something goes wrong
-                try { StopPlayback(clearSelection: true); } catch { }
+                try { StopPlayback(internalStop: true); } catch { }
             }
             finally
             {

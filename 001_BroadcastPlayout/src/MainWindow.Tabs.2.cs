@@ -655,7 +655,7 @@ namespace BroadcastPlayout
                 // Show pointing hand cursor when hovering over clip
                 btn.Cursor = System.Windows.Input.Cursors.Hand;
                 // A playing tile is skipped so hover changes do not overwrite its playing visuals.
-                if (!meta.IsPlaying)
+                if (!ReferenceEquals(_currentPlayingMeta, meta))
                     RefreshTileVisual(meta);
             };
 
@@ -663,7 +663,7 @@ namespace BroadcastPlayout
             {
                 // Reset to default cursor when leaving clip
                 btn.Cursor = System.Windows.Input.Cursors.Arrow;
-                if (!meta.IsPlaying)
+                if (!ReferenceEquals(_currentPlayingMeta, meta))
                     RefreshTileVisual(meta);
             };
 

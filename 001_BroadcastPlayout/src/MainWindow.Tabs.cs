@@ -146,15 +146,7 @@ namespace BroadcastPlayout
         {
             var win = new ImportClipsWindow(
                 getAudioRoot: () => _audioRootPath ?? "",
-                setAudioRoot: path =>
-                {
-                    _audioRootPath = path ?? "";
-                    _settings.AudioRootPath = _audioRootPath;
-                    SettingsStore.Save(_settings);
-
-                    _layout.AudioRootPath = _audioRootPath ?? "";
-                    MarkLayoutDirty();
-                },
+                ensureAudioRootIsSet: EnsureAudioRootIsSet,
                 getTabNames: () => _layout.Tabs
                     .Where(t => t?.IsPlaylist == true)
                     .Select(t => t.Name)
@@ -204,12 +196,7 @@ namespace BroadcastPlayout
 
             try
             {
-                var progress = new Progress<ImportProgress>(p =>
-                {
-                    progressWin.Update(p);
-                    if (p.Stage == ImportStage.Done)
-                        progressWin.NotifyComplete();
-                });
+                var progress = new Progress<ImportProgress>(new ImportContext { progressWin = progressWin }.ReportProgress);
 
                 // The import runs on the thread pool. The Progress instance was created on the UI
                 // thread, so its callback is posted back there, and ImportFilesIntoTab must use
@@ -698,7 +685,7 @@ namespace BroadcastPlayout
             {
                 var btn = FindAncestor<Button>(ev.OriginalSource as DependencyObject);
                 if (btn == null)
-                    ClearSelection(immediate: true);
+                    ClearSelection();
             };
 
             tabItem.Content = scroller;

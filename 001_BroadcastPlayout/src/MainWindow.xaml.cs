@@ -18,8 +18,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using System.Windows.Input;
-using WpfApp1;
-using WpfApp1.Services;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
@@ -198,12 +196,12 @@ namespace BroadcastPlayout
             // tick reads near zero elapsed time.
             _playSw.Restart();
             PlayLog_NoteStarted(
-                metaTag: metaTag,
-                actualFile: actualPlayedFile,
-                sourceFile: sourceFile,
-                rawTotal: rawTotal,
-                inPoint: inPoint,
-                outPoint: outPoint
+                meta: metaTag,
+                playbackPath: actualPlayedFile,
+                sourcePath: sourceFile,
+                clipTotal: rawTotal,
+                inPt: inPoint,
+                outPt: outPoint
             );
             SetRemainingBlockPlaying();
             _uiTimer.Start();
