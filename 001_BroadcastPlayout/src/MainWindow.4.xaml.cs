@@ -177,6 +177,10 @@ namespace BroadcastPlayout
                     try { sfx.Output.Dispose(); } catch { }
                     try { sfx.Reader.Dispose(); } catch { }
 
+                    SfxLog_NoteStopped(sfx, "Stopped");
+                    if (meta != null)
+                        PublishRemoteEvent("SFX STOPPED CLIPID=" + (meta.ClipId ?? ""));
+
                     if (meta != null)
                     {
                         Dispatcher.Invoke(() =>

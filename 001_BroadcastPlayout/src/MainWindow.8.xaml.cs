@@ -821,6 +821,7 @@ namespace BroadcastPlayout
                             rt.LoadedCount = 0;
 
                         MarkLayoutDirty();
+                        RefreshTabHeader(tabName);
                         ResetAllTabsUiAndLoadFirstBatch();
                         RefreshUpNextUI();
                     }
@@ -839,6 +840,7 @@ namespace BroadcastPlayout
                             rt.LoadedCount = 0;
 
                         MarkLayoutDirty();
+                        RefreshTabHeader(tabName);
                         ResetAllTabsUiAndLoadFirstBatch();
                     }
                     else
@@ -868,6 +870,7 @@ namespace BroadcastPlayout
                             rt.LoadedCount = 0;
 
                         MarkLayoutDirty();
+                        RefreshTabHeader(tabName);
                         ResetAllTabsUiAndLoadFirstBatch();
                         RefreshUpNextUI();
                     }

@@ -218,6 +218,9 @@ namespace BroadcastPlayout
             if (sepStyle != null)
                 cm.Resources[typeof(Separator)] = sepStyle;
 
+            // The items are built first; the policy below then applies to them.
+            cm.Opened += new TileContextMenu { cm = cm, window = this, meta = meta }.OnOpened;
+
             cm.Opened += (_, __) =>
             {
                 try

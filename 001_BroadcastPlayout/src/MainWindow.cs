@@ -653,7 +653,7 @@ namespace BroadcastPlayout
         private static string LicenseFolderPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelteLin", "License");
 
-        private static string LicenseFilePath => Path.Combine(LicenseFolderPath, "beltelin.lic");
+        internal static string LicenseFilePath => Path.Combine(LicenseFolderPath, "beltelin.lic");
 
         private void ExportPlayLog_Click(object sender, RoutedEventArgs e)
         {

@@ -23,6 +23,7 @@ namespace BroadcastPlayout
             AppNameText.Text = "Broadcast Playout";
             VersionText.Text = $"Version {AboutMy.AppVersion} • Build {AboutMy.GitSha} • {AboutMy.BuildTimeUtc}";
             AuthorText.Text = $"Developed by {AboutMy.Author}";
+            MachineIdText.Text = MachineId.GetMachineId();
 
             // ---- Links ----
             RepoLink.NavigateUri = new System.Uri(repoUrl);

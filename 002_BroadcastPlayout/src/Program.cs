@@ -22,7 +22,6 @@ namespace BroadcastPlayout
     {
         public void InitializeComponent()
         {
-            StartupUri = new Uri("/BroadcastPlayout;component/mainwindow.xaml", UriKind.Relative);
         }
     }
 }
