@@ -1,0 +1,104 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using BelteLin.Audio;
+using NAudio.Wave;
+using Xunit;
+
+namespace BroadcastPlayout.Tests
+{
+    /// <summary>
+    /// Import conversion and loudness normalisation with the real ffmpeg (Debian's package).
+    /// </summary>
+    public sealed class FfmpegUtilTests : IDisposable
+    {
+        private readonly string _dir = AudioTestFiles.NewTempDir();
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        private string P(string name) => Path.Combine(_dir, name);
+
+        /// <summary>Integrated loudness as ffmpeg's ebur128 filter measures it.</summary>
+        private static double MeasureLufs(string path)
+        {
+            var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
+            foreach (var a in new[] { "-hide_banner", "-nostdin", "-i", path, "-af", "ebur128", "-f", "null", "-" })
+                psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi)!;
+            string log = p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            var m = Regex.Matches(log, @"I:\s+(-?[\d.]+) LUFS");
+            return double.Parse(m[^1].Groups[1].Value, CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void Convert_makes_a_plain_48k_stereo_16_bit_wav_of_the_same_length()
+        {
+            Assert.True(FfmpegUtil.IsFfmpegAvailable());
+            string src = AudioTestFiles.WriteSineWav16(P("in.wav"), 44100, 1, 1.0, 0.3);
+
+            FfmpegUtil.ConvertToBroadcastWav(src, P("out.wav"));
+
+            using (var r = new AudioFileReader(P("out.wav")))
+            {
+                Assert.Equal(48000, r.WaveFormat.SampleRate);
+                Assert.Equal(2, r.WaveFormat.Channels);
+                Assert.InRange(r.TotalTime.TotalSeconds, 0.99, 1.01);
+            }
+            // Plain PCM, not the extensible header AudioFileReader cannot read off Windows' ACM.
+            using (var w = new WaveFileReader(P("out.wav")))
+                Assert.Equal(WaveFormatEncoding.Pcm, w.WaveFormat.Encoding);
+            Assert.False(File.Exists(P("out.wav.part")));
+        }
+
+        [Theory]
+        [InlineData(-23, 0.02)]  // a quiet file is raised
+        [InlineData(-16, 0.7)]   // a loud file is lowered
+        public void Normalize_brings_the_file_to_the_target_loudness(int target, double amplitude)
+        {
+            string src = AudioTestFiles.WriteSineWav16(P("in.wav"), 48000, 2, 3.0, amplitude);
+            Assert.NotInRange(MeasureLufs(src), target - 2.0, target + 2.0);
+
+            FfmpegUtil.NormalizeTwoPass(src, P("norm.wav"), target, -1.0);
+
+            Assert.InRange(MeasureLufs(P("norm.wav")), target - 1.0, target + 1.0);
+        }
+
+        [Fact]
+        public void Silence_is_only_converted()
+        {
+            string src = AudioTestFiles.WriteFloatWav(P("silent.wav"), 48000, 2, 48000, (_, _) => 0f);
+
+            FfmpegUtil.NormalizeTwoPass(src, P("out.wav"), -23, -1.0);
+
+            using var r = new AudioFileReader(P("out.wav"));
+            Assert.InRange(r.TotalTime.TotalSeconds, 0.99, 1.01);
+        }
+
+        [Fact]
+        public void Unreadable_input_throws_and_leaves_no_output()
+        {
+            File.WriteAllText(P("bad.wav"), "not audio");
+
+            Assert.Throws<InvalidOperationException>(() => FfmpegUtil.ConvertToBroadcastWav(P("bad.wav"), P("out.wav")));
+            Assert.Throws<InvalidOperationException>(() => FfmpegUtil.NormalizeTwoPass(P("bad.wav"), P("out.wav"), -16, -1.0));
+            Assert.False(File.Exists(P("out.wav")));
+            Assert.False(File.Exists(P("out.wav.part")));
+        }
+
+        [Theory]
+        [InlineData(LoudnessTargetPreset.StreamingMinus16, -16, false)]
+        [InlineData(LoudnessTargetPreset.EbuR128Minus23, -23, false)]
+        [InlineData(LoudnessTargetPreset.AtscMinus24, -24, false)]
+        [InlineData(LoudnessTargetPreset.ConvertOnly, -16, true)]
+        public void Presets_map_to_their_targets_and_labels(LoudnessTargetPreset preset, int lufs, bool convertOnly)
+        {
+            Assert.Equal(lufs, LoudnessPresetMap.ToIntegratedLufs(preset));
+            Assert.Equal(convertOnly, LoudnessPresetMap.IsConvertOnly(preset));
+            Assert.Contains(convertOnly ? "Convert" : lufs.ToString(CultureInfo.InvariantCulture), LoudnessPresetMap.ToLabel(preset));
+        }
+    }
+}
