@@ -51,11 +51,15 @@ namespace BroadcastPlayout
         }
 
         /// <summary>
-        /// Every close path, including Cancel and the title bar, runs this and sets DialogResult to
-        /// true, so the collected values always overwrite UpdatedSettings.
+        /// Closing by the title bar collects the values into UpdatedSettings and sets DialogResult
+        /// to true, so the edits are applied. Cancel has already set DialogResult to false, so its
+        /// close collects nothing and the caller keeps its settings.
         /// </summary>
         private void SettingsWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (DialogResult == false)
+                return;
+
             UpdatedSettings.TileStopFadeMode = (FadeModeCombo.SelectedIndex == 1) ? "Slow" : "Quick";
 
             // Bad text falls back to the old default, then clamps; e.g. "abc" gives 250, "-5"
