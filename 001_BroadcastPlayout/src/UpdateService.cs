@@ -11,7 +11,8 @@ namespace BroadcastPlayout;
 
 public sealed class UpdateService
 {
-    private static readonly Uri ManifestUri =
+    // Internal and settable only so the linked tests can point it at a local server.
+    internal static Uri ManifestUri =
         new("https://updates.example/updates/latest.json");
 
     private readonly string _appName;
