@@ -698,8 +698,8 @@ namespace BroadcastPlayout
 
             var normalizedFullPath = Path.Combine(normalizedDir, normalizedName);
 
-            // An existing file is reused without checking it. A partial file left by a failed
-            // earlier run would also be reused.
+            // An existing file is reused without checking it. FfmpegUtil writes it through a
+            // temp file renamed on success, so a failed earlier run leaves none behind.
             if (File.Exists(normalizedFullPath))
                 return normalizedFullPath;
 

@@ -65,22 +65,19 @@ namespace BroadcastPlayout
         /// </summary>
         internal PersistentAudioEngine(int sampleRate, int channels)
         {
-            if (sampleRate <= 0) throw new ArgumentOutOfRangeException(nameof(sampleRate));
-            if (channels < 1) throw new ArgumentOutOfRangeException(nameof(channels));
-
             _format = WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, channels);
             _mixer = new MixingSampleProvider(_format) { ReadFully = true };
         }
 
         /// <summary>
-        /// Linear gain on the whole bus, 1 = unity; negative values count as 0. Fades step this
+        /// Linear gain on the whole bus, 1 = unity. Fades step this
         /// down and set it back to 1 afterwards. A change is ramped over the next buffer, so the
         /// steps of a fade do not click.
         /// </summary>
         public float MasterVolume
         {
             get => _masterVolume;
-            set => _masterVolume = value > 0f ? value : 0f;
+            set => _masterVolume = value;
         }
 
         WaveFormat ISampleProvider.WaveFormat => _format;
@@ -98,8 +95,6 @@ namespace BroadcastPlayout
             TimeSpan? stopAt = null,
             Action? onPlaybackEnded = null)
         {
-            if (_disposed) throw new ObjectDisposedException(nameof(PersistentAudioEngine));
-
             var handle = new PlaybackHandle(this, filePath, gainDb, startAt, stopAt, onPlaybackEnded);
             _mixer.AddMixerInput((ISampleProvider)handle);
             return handle;

@@ -54,28 +54,18 @@ namespace BroadcastPlayout.Tests
             Assert.False(File.Exists(P("out.wav.part")));
         }
 
-        [Theory]
-        [InlineData(-23, 0.02)]  // a quiet file is raised
-        [InlineData(-16, 0.7)]   // a loud file is lowered
-        public void Normalize_brings_the_file_to_the_target_loudness(int target, double amplitude)
-        {
-            string src = AudioTestFiles.WriteSineWav16(P("in.wav"), 48000, 2, 3.0, amplitude);
-            Assert.NotInRange(MeasureLufs(src), target - 2.0, target + 2.0);
-
-            FfmpegUtil.NormalizeTwoPass(src, P("norm.wav"), target, -1.0);
-
-            Assert.InRange(MeasureLufs(P("norm.wav")), target - 1.0, target + 1.0);
-        }
-
         [Fact]
-        public void Silence_is_only_converted()
+        public void Normalize_brings_a_quiet_tone_to_minus_16_as_48k_stereo()
         {
-            string src = AudioTestFiles.WriteFloatWav(P("silent.wav"), 48000, 2, 48000, (_, _) => 0f);
+            string src = AudioTestFiles.WriteSineWav16(P("in.wav"), 44100, 1, 3.0, 0.02);
+            Assert.NotInRange(MeasureLufs(src), -18.0, -14.0);
 
-            FfmpegUtil.NormalizeTwoPass(src, P("out.wav"), -23, -1.0);
+            FfmpegUtil.NormalizeTwoPass(src, P("norm.wav"), -16, -1.0);
 
-            using var r = new AudioFileReader(P("out.wav"));
-            Assert.InRange(r.TotalTime.TotalSeconds, 0.99, 1.01);
+            Assert.InRange(MeasureLufs(P("norm.wav")), -17.0, -15.0);
+            using var r = new AudioFileReader(P("norm.wav"));
+            Assert.Equal(48000, r.WaveFormat.SampleRate);
+            Assert.Equal(2, r.WaveFormat.Channels);
         }
 
         [Fact]

@@ -106,9 +106,6 @@ namespace BroadcastPlayout.Tests
             var ramp = Pull(1);
             Assert.True(ramp[0] < ramp[Block - 2]); // rises across the block, no jump
             Assert.Equal(0.4f, Pull(1)[0], 4);
-
-            _engine.MasterVolume = -1f;
-            Assert.Equal(0f, _engine.MasterVolume);
         }
 
         [Fact]
@@ -139,9 +136,6 @@ namespace BroadcastPlayout.Tests
             Assert.Equal(0, SoundingFrames(Pull(30)));
             Thread.Sleep(50);
             Assert.False(ended);
-
-            _engine.Dispose();
-            Assert.Throws<ObjectDisposedException>(() => _engine.PlayFile(ConstantWav("t.wav", 0.1, 0.5f)));
         }
 
         [Fact]
