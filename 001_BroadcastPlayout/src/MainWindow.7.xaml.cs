@@ -312,7 +312,7 @@ namespace BroadcastPlayout
 
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                var newActive = GetActiveTabNameFromUI();
+                var newActive = GetSelectedTabName();
                 if (!string.IsNullOrWhiteSpace(newActive))
                     _currentlyPlayingTabName = newActive;
 
