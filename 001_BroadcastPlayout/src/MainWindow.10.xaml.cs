@@ -211,6 +211,7 @@ namespace BroadcastPlayout
 
       NowPlayingText.Text = "Now Playing: " + (System.IO.Path.GetFileNameWithoutExtension(filePath) ?? "Clip");
       _playStartUtc = DateTime.UtcNow;
+      _playSw.Restart();
       _playTotal = _reader.TotalTime;
 
       SetRemainingBlockPlaying();
