@@ -14,6 +14,7 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
@@ -182,9 +183,9 @@ namespace BroadcastPlayout
                     $"{Escape(entry.SourcePath)}," +
                     $"{Escape(entry.PlaybackPath)}," +
                     $"{entry.WasNormalized}," +
-                    $"{entry.ClipTotalDuration.TotalSeconds:F2}," +
-                    $"{entry.SegmentDuration.TotalSeconds:F2}," +
-                    $"{entry.ActualDurationPlayed.TotalSeconds:F2}";
+                    $"{entry.ClipTotalDuration.TotalSeconds.ToString("F2", CultureInfo.InvariantCulture)}," +
+                    $"{entry.SegmentDuration.TotalSeconds.ToString("F2", CultureInfo.InvariantCulture)}," +
+                    $"{entry.ActualDurationPlayed.TotalSeconds.ToString("F2", CultureInfo.InvariantCulture)}";
 
                 sw.WriteLine(row);
             }
