@@ -40,11 +40,6 @@ namespace BroadcastPlayout
             _onPreview?.Invoke(ResultGainDb);
         }
 
-        private void Reset_Click(object sender, RoutedEventArgs e)
-        {
-            GainSlider.Value = 0;
-        }
-
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
