@@ -50,14 +50,18 @@ namespace BroadcastPlayout
         return;
       }
 
+      // Unlicensed, the walk ends at the demo clip limit, the bound RefreshPlaylistTab builds
+      // rows to.
+      int clipCount = _license.IsLicensed ? tab.Clips.Count : Math.Min(tab.Clips.Count, _license.MaxClips);
+
       // Bounded to one pass over the clips so a tab whose files are all missing cannot spin
       // forever when looping; each skipped clip advances _playlistIndex by one, and wrapping to 0
       // still counts against the same bound.
-      for (int guard = 0; guard < tab.Clips.Count; guard++)
+      for (int guard = 0; guard < clipCount; guard++)
       {
         // Checked before indexing so an index left past the end, for example after clips were
         // removed from the tab, either wraps or ends the playlist instead of throwing.
-        if (_playlistIndex >= tab.Clips.Count)
+        if (_playlistIndex >= clipCount)
         {
           if (_playlistLoop)
           {
@@ -243,6 +247,11 @@ namespace BroadcastPlayout
       {
         VuRightCover.Width = VuRightHost.ActualWidth;
       }
+
+      // The program clip on the engine is stopped too; Stop raises no end callback, and a late
+      // one finds no current handle.
+      try { _programHandle?.Stop(); } catch { }
+      _programHandle = null;
 
       try
       {

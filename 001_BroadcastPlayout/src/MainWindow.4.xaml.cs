@@ -908,8 +908,8 @@ namespace BroadcastPlayout
         private void MarkIn_Click(object sender, RoutedEventArgs e)
         {
             // Marks can be set only while paused, so the position read below is a stopped
-            // playhead.
-            if (!IsPaused || _currentPlayingMeta == null) return;
+            // playhead. Trims stay locked when unlicensed, as in the tile menu.
+            if (!IsPaused || _currentPlayingMeta == null || !_license.IsLicensed) return;
 
             var meta = _currentPlayingMeta;
 
@@ -929,7 +929,7 @@ namespace BroadcastPlayout
 
         private void MarkOut_Click(object sender, RoutedEventArgs e)
         {
-            if (!IsPaused || _currentPlayingMeta == null) return;
+            if (!IsPaused || _currentPlayingMeta == null || !_license.IsLicensed) return;
 
             var meta = _currentPlayingMeta;
 

@@ -134,10 +134,11 @@ namespace BroadcastPlayout
             };
 
 
-            Closing += (s, e) =>
+            Closed += (s, e) =>
             {
-                // The engine is disposed and nulled on Closing, so later callbacks see null
-                // instead of a disposed engine.
+                // The engine is disposed and nulled once the window has closed, so a Cancel at the
+                // unsaved-show prompt keeps it, and later callbacks see null instead of a disposed
+                // engine.
                 _engine?.Dispose();
                 _engine = null;
             };
