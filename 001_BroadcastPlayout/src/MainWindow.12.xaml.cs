@@ -314,6 +314,7 @@ namespace BroadcastPlayout
                     tabMenu.window.StopPlaylist(false);
                 }
 
+                tabMenu.window.RefreshUpNextUI();
             }
 
             internal void OnLoopClick(object sender, System.Windows.RoutedEventArgs e)
@@ -410,6 +411,7 @@ namespace BroadcastPlayout
                 }
 
                 tabMenu.window.ApplySfxVisualsToTabTiles(tabMenu.tabName);
+                tabMenu.window.RefreshUpNextUI();
             }
 
         }

@@ -748,8 +748,10 @@ namespace BroadcastPlayout
             if (found != null)
             {
                 // A blank colour is stored as "None", the same sentinel that ClipQualityScore
-                // treats as no colour.
-                found.ColorTag = string.IsNullOrWhiteSpace(colorTag) ? "None" : colorTag;
+                // treats as no colour. The show is marked changed only when the tag changes.
+                var tag = string.IsNullOrWhiteSpace(colorTag) ? "None" : colorTag;
+                if (string.Equals(string.IsNullOrWhiteSpace(found.ColorTag) ? "None" : found.ColorTag, tag, StringComparison.Ordinal)) return;
+                found.ColorTag = tag;
                 MarkLayoutDirty();
             }
         }

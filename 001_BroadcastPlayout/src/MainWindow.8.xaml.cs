@@ -347,6 +347,10 @@ namespace BroadcastPlayout
 
         private void NewLayout_Click(object sender, RoutedEventArgs e)
         {
+            // As on Open, a cancelled or failed save keeps the current show.
+            if (!PromptSaveIfDirty())
+                return;
+
             // Playback is stopped before the model is replaced so no running clip refers to tiles
             // of the old show.
             StopPlayback(true);
@@ -356,6 +360,8 @@ namespace BroadcastPlayout
             _layout = LayoutModel.CreateDefault();
             // Clearing the path makes the next Save behave as Save As.
             _layoutFilePath = null;
+            // The F-key map goes with the old show's clips.
+            _hotkeyMap.Clear();
 
             BuildTabsUiFromLayout();
 
@@ -794,87 +800,18 @@ namespace BroadcastPlayout
                     IsChecked = tabLayout?.IsSfxTab ?? false
                 };
 
-                // Apply immediately; don’t wait for Save / layout sync
-                miPlaylistMode.Click += (_, __) =>
+                // Apply immediately; don’t wait for Save / layout sync. The handlers keep the three
+                // items in step with the tab and with a running playlist.
+                var modeMenu = new TabModeMenuContext
                 {
-                    // The tab is looked up again at click time, so the menu still works if the
-                    // model was replaced after the menu was built.
-                    var tab = _layout.Tabs.FirstOrDefault(t =>
-                        string.Equals(t.Name, tabName, StringComparison.OrdinalIgnoreCase));
-
-                    if (tab != null)
-                    {
-                        tab.IsPlaylist = miPlaylistMode.IsChecked;
-                        // SFX and playlist are exclusive; SFX wins, so checking Playlist on an SFX
-                        // tab has no lasting effect.
-                        if (tab.IsSfxTab)
-                            tab.IsPlaylist = false;
-
-                        // Loop is cleared whenever the tab stops being a playlist so no stale loop
-                        // flag remains.
-                        if (!tab.IsPlaylist)
-                            tab.Loop = false;
-
-                        // Resetting the loaded count forces the tab's tiles to be rebuilt from the
-                        // first batch in its new mode.
-                        if (_tabs.TryGetValue(tabName, out var rt))
-                            rt.LoadedCount = 0;
-
-                        MarkLayoutDirty();
-                        RefreshTabHeader(tabName);
-                        ResetAllTabsUiAndLoadFirstBatch();
-                        RefreshUpNextUI();
-                    }
+                    playlistMode = miPlaylistMode,
+                    loop = miLoop,
+                    sfxTab = miSfxTab,
+                    tabMenu = new TabMenuContext { window = this, tabName = tabName }
                 };
-
-                miLoop.Click += (_, __) =>
-                {
-                    var tab = _layout.Tabs.FirstOrDefault(t =>
-                        string.Equals(t.Name, tabName, StringComparison.OrdinalIgnoreCase));
-
-                    if (tab != null && tab.IsPlaylist)
-                    {
-                        tab.Loop = miLoop.IsChecked;
-
-                        if (_tabs.TryGetValue(tabName, out var rt))
-                            rt.LoadedCount = 0;
-
-                        MarkLayoutDirty();
-                        RefreshTabHeader(tabName);
-                        ResetAllTabsUiAndLoadFirstBatch();
-                    }
-                    else
-                    {
-                        // The check is undone when the tab is not a playlist, so the menu doesn't
-                        // show Loop on while the model has it off.
-                        miLoop.IsChecked = false;
-                    }
-                };
-
-
-                miSfxTab.Click += (_, __) =>
-                {
-                    var tab = _layout.Tabs.FirstOrDefault(t =>
-                        string.Equals(t.Name, tabName, StringComparison.OrdinalIgnoreCase));
-
-                    if (tab != null)
-                    {
-                        tab.IsSfxTab = miSfxTab.IsChecked;
-                        if (tab.IsSfxTab)
-                            tab.IsPlaylist = false;
-
-                        if (!tab.IsPlaylist)
-                            tab.Loop = false;
-
-                        if (_tabs.TryGetValue(tabName, out var rt))
-                            rt.LoadedCount = 0;
-
-                        MarkLayoutDirty();
-                        RefreshTabHeader(tabName);
-                        ResetAllTabsUiAndLoadFirstBatch();
-                        RefreshUpNextUI();
-                    }
-                };
+                miPlaylistMode.Click += modeMenu.OnPlaylistModeClick;
+                miLoop.Click += modeMenu.OnLoopClick;
+                miSfxTab.Click += modeMenu.OnSfxTabClick;
 
                 ctx.Items.Add(miPlaylistMode);
                 ctx.Items.Add(miLoop);

@@ -148,7 +148,7 @@ namespace BroadcastPlayout
                 getAudioRoot: () => _audioRootPath ?? "",
                 ensureAudioRootIsSet: EnsureAudioRootIsSet,
                 getTabNames: () => _layout.Tabs
-                    .Where(t => t?.IsPlaylist == true)
+                    .Where(t => t != null)
                     .Select(t => t.Name)
                     .Where(n => !string.IsNullOrWhiteSpace(n))
                     .Distinct()
