@@ -38,6 +38,11 @@ public static class WaveformBuilder
 
         long framesPerPoint = Math.Max(1, totalFrames / targetPoints);
 
+        // One crossing is kept per window of zeroStrideFrames frames; on a long track the window
+        // widens so that the cap spans the whole track.
+        long zeroWindow = Math.Max(zeroStrideFrames, (totalFrames + maxZeroCrossings - 1) / Math.Max(1, maxZeroCrossings));
+        long lastZeroWindow = -1;
+
         var peaks = new float[targetPoints];
         float cur = 0f;
         int pointIndex = 0;
@@ -68,8 +73,9 @@ public static class WaveformBuilder
                     bool rising = (prev <= 0f && s0 > 0f);
                     bool falling = (prev >= 0f && s0 < 0f);
 
-                    if ((rising || falling) && (frameIndex % zeroStrideFrames == 0))
+                    if ((rising || falling) && frameIndex / zeroWindow != lastZeroWindow)
                     {
+                        lastZeroWindow = frameIndex / zeroWindow;
                         zeroList.Add(frameIndex / (double)sr);
                     }
                 }

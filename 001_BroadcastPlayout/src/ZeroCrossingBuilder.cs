@@ -32,6 +32,11 @@ namespace BroadcastPlayout
             // global mono sample index (for stride gating across buffers)
             long gSample = 0;
 
+            // One crossing is kept per window of strideSamples samples; on a long file the window
+            // widens so that the cap spans the whole file.
+            long window = Math.Max(strideSamples, (reader.Length / 4 / ch + maxCrossings - 1) / maxCrossings);
+            long lastWindow = -1;
+
             int read;
             while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
             {
@@ -48,9 +53,10 @@ namespace BroadcastPlayout
 
                         if (zeroCross)
                         {
-                            // decimate: only store crossings that land on every N-th sample
-                            if (gSample % strideSamples == 0)
+                            // decimate: only the first crossing in each window is stored
+                            if (gSample / window != lastWindow)
                             {
+                                lastWindow = gSample / window;
                                 double tSec = gSample / (double)sr;
                                 crossings.Add(tSec);
 

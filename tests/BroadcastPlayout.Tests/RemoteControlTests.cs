@@ -58,6 +58,15 @@ public class RemoteControlTests
 
     private static Task<string?> ReadAsync(StreamReader reader) => reader.ReadLineAsync().WaitAsync(Wait);
 
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     [Fact]
     public async Task Tcp_clients_play_clips_by_id_and_subscribers_get_events()
     {
@@ -83,11 +92,7 @@ public class RemoteControlTests
             return Task.FromResult(result.Ok ? $"OK {result.Message}" : $"ERR {result.Message}");
         }
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-
+        int port = FreePort();
         var listener = new TcpLineListener(port, OnLine);
         listener.Start();
         try
@@ -132,6 +137,44 @@ public class RemoteControlTests
             listener.Stop();
             Assert.Equal("Remote control disabled - disconnecting", await ReadAsync(bIn));
             Assert.Null(await ReadAsync(bIn));
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Events_broadcast_while_a_subscriber_gets_answers_arrive_whole()
+    {
+        const int count = 2000;
+        int port = FreePort();
+        var listener = new TcpLineListener(port, (line, _) => Task.FromResult(line == "STATUS" ? "OK IDLE" : "OK PONG"));
+        listener.Start();
+        try
+        {
+            var (client, input, output) = await ConnectAsync(port);
+            using var close = client;
+            await ReadAsync(input);
+            await ReadAsync(input);
+            await output.WriteLineAsync("SUBSCRIBE");
+            Assert.Equal("OK SUBSCRIBED", await ReadAsync(input));
+            Assert.Equal("EVENT STATE IDLE", await ReadAsync(input));
+
+            // The answers to the client's own lines and the events share one connection; the
+            // client reads nothing for a while, so writes wait on a full socket.
+            var tick = "TICK " + new string('x', 10000);
+            var pings = Task.Run(async () => { for (int i = 0; i < count; i++) await output.WriteLineAsync("PING"); });
+            var events = Task.Run(async () => { for (int i = 0; i < count; i++) await listener.BroadcastEventAsync(tick); });
+            await Task.Delay(300);
+
+            var lines = new List<string?>();
+            for (int i = 0; i < 2 * count; i++)
+                lines.Add(await ReadAsync(input));
+            await Task.WhenAll(pings, events);
+
+            Assert.Equal(count, lines.Count(l => l == "OK PONG"));
+            Assert.Equal(count, lines.Count(l => l == "EVENT " + tick));
         }
         finally
         {

@@ -42,7 +42,22 @@ public sealed class WaveformTests : IDisposable
         Assert.All(data.Peaks.Take(800), p => Assert.Equal(1.0, p, 0.002));
         Assert.All(data.Peaks.Skip(800), p => Assert.Equal(0.5, p, 0.002));
         Assert.Equal(Crossings(32, frames / 32 - 1), data.ZeroCrossingsSec);
-        Assert.Equal(Crossings(64, frames / 64 - 1), snaps);
+        // The first crossing of each 64-frame window: frame 32, then every multiple of 64.
+        Assert.Equal(Crossings(32, 1).Concat(Crossings(64, frames / 64 - 1)), snaps);
+    }
+
+    [Fact]
+    public void Crossings_off_the_stride_are_kept_one_per_window()
+    {
+        // A 66-frame period: channel 0 changes sign every 33 frames, never on a multiple of 64
+        // until frame 2112.
+        const int frames = 1600 * 66;
+        var path = WriteWav(1, frames, (n, _) => 0.5f * (float)Math.Sin(2 * Math.PI * (n + 0.5) / 66));
+        var firstPerWindow = Enumerable.Range(1, frames / 33 - 1).Select(k => 33 * k)
+            .GroupBy(f => f / 64).Select(g => g.First() / (double)Rate).ToArray();
+
+        Assert.Equal(firstPerWindow, WaveformBuilder.Build(path, zeroStrideFrames: 64).ZeroCrossingsSec);
+        Assert.Equal(firstPerWindow, ZeroCrossingBuilder.BuildZeroCrossings(path));
     }
 
     [Fact]
@@ -59,8 +74,10 @@ public sealed class WaveformTests : IDisposable
         Assert.Equal(200, data.Peaks.Length);
         Assert.All(data.Peaks.Take(100), p => Assert.Equal(1.0, p, 0.002));
         Assert.All(data.Peaks.Skip(100), p => Assert.Equal(0.3 / 0.9, p, 0.002));
-        Assert.Equal(Crossings(32, 10), data.ZeroCrossingsSec);
-        Assert.Equal(Crossings(32, 5), snaps);
+        // A cap below the clip's crossings widens the window so the kept ones span the clip:
+        // windows of 1280 and 2560 frames, the first crossing of each.
+        Assert.Equal(Crossings(32, 1).Concat(Crossings(1280, 9)), data.ZeroCrossingsSec);
+        Assert.Equal(Crossings(32, 1).Concat(Crossings(2560, 4)), snaps);
     }
 
     [Fact]

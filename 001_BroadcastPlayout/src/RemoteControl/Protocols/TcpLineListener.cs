@@ -26,6 +26,17 @@ namespace BroadcastPlayout.RemoteControl.Protocols
             public TcpClient Client { get; init; } = null!;
             public StreamWriter Writer { get; init; } = null!;
             public bool Subscribed { get; set; } = false;
+
+            // Command answers and broadcast events share this writer, so they are written one at
+            // a time.
+            private readonly SemaphoreSlim _writeLock = new(1, 1);
+
+            public async Task WriteLineAsync(string line)
+            {
+                await _writeLock.WaitAsync();
+                try { await Writer.WriteLineAsync(line); }
+                finally { _writeLock.Release(); }
+            }
         }
 
         private readonly List<ClientConnection> _clients = new();
@@ -41,7 +52,9 @@ namespace BroadcastPlayout.RemoteControl.Protocols
             if (_listener != null) return;
 
             _cts = new CancellationTokenSource();
-            _listener = new TcpListener(IPAddress.Any, _port);
+            // Commands are taken without authentication, so only clients on this machine may
+            // connect.
+            _listener = new TcpListener(IPAddress.Loopback, _port);
             _listener.Start();
 
             _ = Task.Run(() => AcceptLoop(_cts.Token));
@@ -129,7 +142,7 @@ namespace BroadcastPlayout.RemoteControl.Protocols
                     if (trimmed.Equals("SUBSCRIBE", StringComparison.OrdinalIgnoreCase))
                     {
                         connection.Subscribed = true;
-                        await writer.WriteLineAsync("OK SUBSCRIBED");
+                        await connection.WriteLineAsync("OK SUBSCRIBED");
 
                         // Send immediate present-state snapshot.
                         try
@@ -141,7 +154,7 @@ namespace BroadcastPlayout.RemoteControl.Protocols
                                 var payload = snapshot.Trim();
                                 if (payload.StartsWith("OK ", StringComparison.OrdinalIgnoreCase))
                                     payload = payload.Substring(3);
-                                await writer.WriteLineAsync("EVENT STATE " + payload);
+                                await connection.WriteLineAsync("EVENT STATE " + payload);
                             }
                         }
                         catch { }
@@ -152,12 +165,12 @@ namespace BroadcastPlayout.RemoteControl.Protocols
                     if (trimmed.Equals("UNSUBSCRIBE", StringComparison.OrdinalIgnoreCase))
                     {
                         connection.Subscribed = false;
-                        await writer.WriteLineAsync("OK UNSUBSCRIBED");
+                        await connection.WriteLineAsync("OK UNSUBSCRIBED");
                         continue;
                     }
 
                     var resp = await _onLine(line, remote);
-                    await writer.WriteLineAsync(resp);
+                    await connection.WriteLineAsync(resp);
                 }
             }
             catch
@@ -189,7 +202,7 @@ namespace BroadcastPlayout.RemoteControl.Protocols
             {
                 try
                 {
-                    await c.Writer.WriteLineAsync($"EVENT {message}");
+                    await c.WriteLineAsync($"EVENT {message}");
                 }
                 catch
                 {
