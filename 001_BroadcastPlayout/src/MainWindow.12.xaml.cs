@@ -168,7 +168,10 @@ namespace BroadcastPlayout
             {
                 // If the clip has already left the active list, it was stopped elsewhere and its
                 // output may already be disposed, so only the timer is stopped.
-                if (!stopContext.tileState.nm._activeSfx.Contains(stopContext.sfx))
+                bool active;
+                lock (stopContext.tileState.nm._sfxLock)
+                    active = stopContext.tileState.nm._activeSfx.Contains(stopContext.sfx);
+                if (!active)
                 {
                     try
                     {

@@ -509,7 +509,7 @@ namespace BroadcastPlayout
                         // Fallback: match by canonical relative path
                         if (item == null)
                         {
-                            string canonPath = CanonRel(meta.FilePath);
+                            string canonPath = CanonRel(MakeRelative(meta.FilePath));
                             item = tab.Clips.FirstOrDefault(c =>
                                 string.Equals(CanonRel(c.Path), canonPath, StringComparison.OrdinalIgnoreCase));
                         }

@@ -228,9 +228,8 @@ namespace BroadcastPlayout
             var tab = _layout.Tabs.FirstOrDefault(t => string.Equals(t.Name, meta.SourceTabName, StringComparison.OrdinalIgnoreCase));
             if (tab == null) return;
 
-            var canonPath = CanonRel(meta.FilePath);
-            // FilePath is compared as it stands after CanonRel, so a full path never matches a
-            // relative c.Path and the model is left unchanged.
+            // FilePath is full, so it is made root-relative before it is compared with c.Path.
+            var canonPath = CanonRel(MakeRelative(meta.FilePath));
             var clip = tab.Clips?.FirstOrDefault(c => string.Equals(CanonRel(c.Path), canonPath, StringComparison.OrdinalIgnoreCase));
             if (clip != null)
             {

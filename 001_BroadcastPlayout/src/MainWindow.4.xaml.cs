@@ -27,6 +27,12 @@ namespace BroadcastPlayout
 
             string playPath = filePath; // keep identity stable
 
+            // Kept outside the try so that a failed start can release what it opened.
+            WasapiOut? output = null;
+            AudioFileReader? reader = null;
+            SfxPlayback? sfx = null;
+            bool counted = false;
+
             try
             {
                 MMDevice dev;
@@ -54,8 +60,8 @@ namespace BroadcastPlayout
 
                 // Shared mode with event sync and 200 ms latency, so the heard audio trails
                 // reader.CurrentTime by up to that much.
-                var output = new WasapiOut(dev, AudioClientShareMode.Shared, true, 200);
-                var reader = new AudioFileReader(playPath);
+                output = new WasapiOut(dev, AudioClientShareMode.Shared, true, 200);
+                reader = new AudioFileReader(playPath);
 
                 // SFX IN/OUT (segment) support
                 TimeSpan segStart = TimeSpan.Zero;
@@ -92,7 +98,7 @@ namespace BroadcastPlayout
                 var playTime = segEnd - segStart;
                 if (playTime < TimeSpan.Zero) playTime = TimeSpan.Zero;
 
-                var sfx = new SfxPlayback
+                sfx = new SfxPlayback
                 {
                     Output = output,
                     Reader = reader,
@@ -110,6 +116,7 @@ namespace BroadcastPlayout
                 if (meta != null)
                 {
                     meta.SfxPlayingCount++;
+                    counted = true;
                     // Only the first of several overlapping plays of the same tile sets the
                     // playing look. The stop handler clears it only when the count drops back to
                     // 0.
@@ -212,11 +219,22 @@ namespace BroadcastPlayout
 
                 SfxLog_NoteStarted(sfx, meta, sampleRatePath, playPath, reader.TotalTime, playTime);
             }
-            catch
+            catch (Exception ex)
             {
-                // This rolls back the playing state when any step fails, including failures before
-                // the count was raised. The Math.Max below keeps it at 0 or above.
-                if (meta != null)
+                // No stop event follows a failed start, so the entry leaves the active list and
+                // what was opened is released here. The playing state is rolled back only when
+                // this play raised the count; the Math.Max below keeps it at 0 or above.
+                if (sfx != null)
+                    lock (_sfxLock)
+                        _activeSfx.Remove(sfx);
+                try { output?.Dispose(); } catch { }
+                try { reader?.Dispose(); } catch { }
+
+                Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(this,
+                    "The sound effect could not be played.\n\nDetails: " + ex.Message,
+                    "BelteLin", MessageBoxButton.OK, MessageBoxImage.Warning)));
+
+                if (meta != null && counted)
                 {
                     Dispatcher.Invoke(() =>
                     {

@@ -506,9 +506,10 @@ namespace BroadcastPlayout
 			}
 			else
 			{
-				// Only clear this one tile’s hover glow when it goes to normal
+				// Only clear this one tile’s hover glow when it goes to normal; a selected tile
+				// keeps the thick border the selection step gave it.
 				meta.Card.Effect = null;
-				meta.Card.BorderThickness = new Thickness(1);
+				meta.Card.BorderThickness = new Thickness(IsSelected(meta) ? 2 : 1);
 			}
 		}
 		private string GetDemoShowMarkerPath()

@@ -245,11 +245,15 @@ namespace BroadcastPlayout
                             trimUiLocked = true;
                     }
 
+                    // A menu shrunk on an earlier open gets its styled look back.
+                    foreach (var dp in new[] { Control.BackgroundProperty, Control.BorderBrushProperty, Control.BorderThicknessProperty, Control.PaddingProperty, MaxWidthProperty, MaxHeightProperty })
+                        cm.ClearValue(dp);
+
                     if (trimUiLocked)
                     {
                         // Shrinks the menu to nothing rather than closing it while audio plays;
-                        // otherwise it is closed and its items cleared. Those items do not come
-                        // back for this menu instance.
+                        // otherwise it is closed and its items cleared. The items are built again
+                        // on the next open.
                         cm.Background = null;
                         cm.BorderBrush = null;
                         cm.BorderThickness = new Thickness(0);
@@ -672,7 +676,8 @@ namespace BroadcastPlayout
                 var root = Path.GetFullPath(_audioRootPath);
                 var full = Path.GetFullPath(fullPath);
 
-                if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                // The separator keeps a sibling folder whose name starts with the root's name out.
+                if (!full.StartsWith(Path.TrimEndingDirectorySeparator(root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return fullPath;
 
                 return Path.GetRelativePath(root, full).Replace('\\', '/');
@@ -760,7 +765,8 @@ namespace BroadcastPlayout
                         return;
                     }
 
-                    // Shift alone adds the range; Ctrl+Shift passes additive false.
+                    // Shift alone replaces the selection with the range (clearFirst true);
+                    // Ctrl+Shift adds the range to it.
                     bool additive = !ctrl;
                     SelectRange(tabName, _rangeAnchorMeta, meta, additive);
 
@@ -1056,11 +1062,20 @@ namespace BroadcastPlayout
             }
             catch (Exception ex)
             {
-                // If the chosen device is stale, clear it and fall back silently
+                // An output without a reader means the file could not be opened; the device is
+                // kept then. Otherwise the chosen device is taken as stale and cleared.
+                bool fileFailed = _output != null && _reader == null;
                 try { _output?.Dispose(); } catch { }
                 try { _reader?.Dispose(); } catch { }
                 _output = null;
                 _reader = null;
+
+                if (fileFailed)
+                {
+                    MessageBox.Show(this, "The audio file could not be played.\n\nDetails: " + ex.Message,
+                        "BelteLin", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
 
                 if (!string.IsNullOrWhiteSpace(_settings.AudioDeviceId))
                 {

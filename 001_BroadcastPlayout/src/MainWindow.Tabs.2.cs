@@ -54,9 +54,10 @@ namespace BroadcastPlayout
             // The layout's own list is replaced, so anything that reads tabLayout.Clips later sees
             // one clip per canonical path.
             tabLayout.Clips = dedup.Values.ToList();
-            // This map is cleared as a whole, not just for this tab, and refilled only from this
-            // tab's clips below.
-            _normalizedBySourceFull.Clear();
+            // Only this tab's entries are dropped from the map, which other tabs share; they are
+            // refilled from this tab's clips below.
+            foreach (var c in tabLayout.Clips)
+                _normalizedBySourceFull.Remove(ResolvePath(CanonRel(c.Path)) ?? "");
 
             var existingFiles = new List<string>();
             int addedCount = 0;

@@ -351,10 +351,12 @@ namespace BroadcastPlayout
                     rel = Path.GetRelativePath(_audioRootPath, preferredPath);
                 rel = CanonRel(rel);
 
+                // The layout's lists belong to the UI thread, which may be using them while this
+                // import runs, so they are read and changed there.
                 // A clip whose canonical path is already in this tab is skipped, so importing
                 // twice never duplicates a tile.
-                if (tab.Clips.Any(c =>
-                        string.Equals(CanonRel(c.Path), rel, StringComparison.OrdinalIgnoreCase)))
+                if (Dispatcher.Invoke(() => tab.Clips.Any(c =>
+                        string.Equals(CanonRel(c.Path), rel, StringComparison.OrdinalIgnoreCase))))
                 {
                     progress?.Report(new ImportProgress
                     {
@@ -367,12 +369,12 @@ namespace BroadcastPlayout
                     continue;
                 }
 
-                var existingGlobal = _layout.Tabs
+                var existingGlobal = Dispatcher.Invoke(() => _layout.Tabs
                     .Where(t => t?.Clips != null)
                     .SelectMany(t => t.Clips)
                     .FirstOrDefault(c =>
                         string.Equals(CanonRel(c.Path), rel, StringComparison.OrdinalIgnoreCase) &&
-                        !string.IsNullOrWhiteSpace(c.ClipId));
+                        !string.IsNullOrWhiteSpace(c.ClipId)));
 
                 string assignedId;
                 // A file already listed in any tab with a valid ClipId keeps that ID, trimmed and
@@ -387,8 +389,11 @@ namespace BroadcastPlayout
                 // only if no case-insensitive match is already there, so the list holds no
                 // duplicates.
                 cidRegistry.Reserve(assignedId);
-                if (!_layout.ReservedClipIds.Contains(assignedId, StringComparer.OrdinalIgnoreCase))
-                    _layout.ReservedClipIds.Add(assignedId);
+                Dispatcher.Invoke(() =>
+                {
+                    if (!_layout.ReservedClipIds.Contains(assignedId, StringComparer.OrdinalIgnoreCase))
+                        _layout.ReservedClipIds.Add(assignedId);
+                });
 
                 progress?.Report(new ImportProgress
                 {
@@ -407,13 +412,13 @@ namespace BroadcastPlayout
                     normalizedRel = CanonRel(normalizedRel);
                 }
 
-                tab.Clips.Add(new ClipItem
+                Dispatcher.Invoke(() => tab.Clips.Add(new ClipItem
                 {
                     Path = rel,
                     NormalizedPath = normalizedRel,
                     ColorTag = "None",
                     ClipId = assignedId
-                });
+                }));
 
                 added++;
             }
@@ -461,12 +466,17 @@ namespace BroadcastPlayout
 
                 string dest = Path.Combine(importsDir, Path.GetFileName(srcFull));
 
-                // An existing file with the same name in _Imports is reused and never overwritten,
-                // even if its content differs from the source.
-                if (File.Exists(dest))
+                // An existing file with the same name in _Imports is reused only when its content
+                // is the same; another file of that name is copied as "name (2).ext" and so on.
+                for (int n = 2; File.Exists(dest); n++)
                 {
-                    stats.Skipped++;
-                    return dest;
+                    if (new FileInfo(dest).Length == new FileInfo(srcFull).Length &&
+                        File.ReadAllBytes(dest).AsSpan().SequenceEqual(File.ReadAllBytes(srcFull)))
+                    {
+                        stats.Skipped++;
+                        return dest;
+                    }
+                    dest = Path.Combine(importsDir, $"{Path.GetFileNameWithoutExtension(srcFull)} ({n}){Path.GetExtension(srcFull)}");
                 }
 
                 File.Copy(srcFull, dest, overwrite: false);

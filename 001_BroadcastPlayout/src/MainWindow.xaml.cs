@@ -676,7 +676,7 @@ namespace BroadcastPlayout
             if (meta == null) return false;
 
             string? clipId = meta.ClipId;
-            string canonRel = CanonRel(meta.FilePath);
+            string canonRel = CanonRel(MakeRelative(meta.FilePath));
 
             foreach (var t in _layout.Tabs)
             {

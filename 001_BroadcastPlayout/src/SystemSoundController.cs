@@ -26,8 +26,8 @@ namespace BroadcastPlayout
 
                     try
                     {
-                        var enumerator = new MMDeviceEnumerator();
-                        var device =
+                        using var enumerator = new MMDeviceEnumerator();
+                        using var device =
                             enumerator.GetDefaultAudioEndpoint(
                                 DataFlow.Render,
                                 Role.Multimedia);

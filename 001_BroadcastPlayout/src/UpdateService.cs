@@ -203,7 +203,16 @@ public sealed class UpdateService
 
             TryDelete(tempPath);
 
-            await DownloadFileAsync(offer.DownloadUri, tempPath, progress, ct).ConfigureAwait(false);
+            // A failed or cancelled download leaves no partial file behind.
+            try
+            {
+                await DownloadFileAsync(offer.DownloadUri, tempPath, progress, ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                TryDelete(tempPath);
+                throw;
+            }
 
             var shaOk = await VerifySha256IfProvidedAsync(tempPath, offer.Sha256, ct).ConfigureAwait(false);
             if (!shaOk)

@@ -19,6 +19,7 @@ namespace BroadcastPlayout
         private readonly Action<TimeSpan?, TimeSpan?>? _onMarksChanged;
 
         private DispatcherTimer? _playheadTimer;
+        private bool _closed;
         public Func<TimeSpan?>? PlayheadProvider { get; set; }
 
         public WaveformPopup(string filePath, TimeSpan? inPoint, TimeSpan? outPoint, Action<TimeSpan?, TimeSpan?>? onMarksChanged = null)
@@ -43,14 +44,17 @@ namespace BroadcastPlayout
         /// </summary>
         private void StartPlayheadTimer()
         {
-            if (_playheadTimer != null) return;
+            // A popup closed while its waveform was still loading starts no timer.
+            if (_playheadTimer != null || _closed) return;
             // Every 50 ms it polls the owner-supplied provider. A null provider or a null result
             // shows dashes and clears the playhead line.
             _playheadTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(50) };
             _playheadTimer.Tick += (_, __) =>
             {
                 var t = PlayheadProvider?.Invoke();
-                MarksText.Text = t.HasValue ? $"PLAYHEAD: {t.Value:mm\\:ss\\.f}" : "PLAYHEAD: ------";
+                // The marks summary stays; the playhead follows it.
+                MarksText.Text = FormatMarks(WaveView.Duration, WaveView.InPoint, WaveView.OutPoint) +
+                    (t.HasValue ? $"   PLAYHEAD: {t.Value:mm\\:ss\\.f}" : "   PLAYHEAD: ------");
                 WaveView.PlayheadTime = t;
             };
             _playheadTimer.Start();
@@ -68,6 +72,7 @@ namespace BroadcastPlayout
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
+            _closed = true;
             StopPlayheadTimer();
             base.OnClosed(e);
         }

@@ -50,6 +50,7 @@ namespace BroadcastPlayout
             // Only active playback endpoints are listed; disabled, unplugged and capture devices
             // are left out.
             foreach (var device in _enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+            using (device)
             {
                 list.Add(new DeviceItem
                 {
