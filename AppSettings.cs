@@ -22,7 +22,7 @@ namespace BroadcastPlayout
         /// </summary>
         public string TileStopFadeMode { get; set; } = "Quick"; // "Quick" or "Slow"
 
-        // Playback & safety (Phase 2 hardening)
+        // Playback & safety
         public int FadeOutMsQuick { get; set; } = 250;
         public int FadeStepsQuick { get; set; } = 20;
 
@@ -46,7 +46,7 @@ namespace BroadcastPlayout
         public double LoudnessTruePeakDbtp { get; set; } = -1.0;
         public bool EnableRemoteControl { get; set; }
         /// <summary>
-        /// Not copied by SettingsWindow.Clone's source order concerns; it is copied there.
+        /// Copied by SettingsWindow.Clone with the other settings.
         /// </summary>
         public bool CueModeEnabled { get; set; } = false;
         public bool StartFullScreen { get; set; } = false;

@@ -175,7 +175,7 @@ namespace BroadcastPlayout
 
         private void Import_Click(object sender, RoutedEventArgs e)
         {
-            // ✅ enforce Audio Root (prompt to browse)
+            // enforce Audio Root (prompt to browse)
             try
             {
                 _ensureAudioRootIsSet("Import requires Audio Root to be set.");

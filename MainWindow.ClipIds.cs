@@ -444,7 +444,7 @@ namespace BroadcastPlayout
         {
             var reg = RemoteServices.ClipIds;
 
-            var usedInLibrary = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenClipIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int changes = 0;
 
             // --- Dedupe within each profile tab by FILE PATH (robust key) ---
@@ -478,7 +478,7 @@ namespace BroadcastPlayout
             }
 
             // --- Ensure uniqueness per ClipId (including remapped duplicates across profiles) ---
-            usedInLibrary.Clear();
+            seenClipIds.Clear();
             foreach (var tab in _layout.Tabs)
             {
                 if (tab?.Clips == null) continue;
@@ -498,7 +498,7 @@ namespace BroadcastPlayout
                     }
 
                     // duplicate => reassign a new unique id (never silently reuse the duplicate)
-                    if (usedInLibrary.Contains(ci.ClipId))
+                    if (seenClipIds.Contains(ci.ClipId))
                     {
                         ci.ClipId = reg.AssignNew(Guid.NewGuid());
                         reg.Reserve(ci.ClipId);
@@ -509,7 +509,7 @@ namespace BroadcastPlayout
                         continue;
                     }
 
-                    usedInLibrary.Add(ci.ClipId);
+                    seenClipIds.Add(ci.ClipId);
                 }
             }
 

@@ -56,11 +56,10 @@ namespace BroadcastPlayout
         private TimeSpan _logSegment = TimeSpan.Zero;
         private string _logStopReason = "Unknown"; // Completed/Stopped/Error/etc.
 
-        // Library++ fields
         private int _cuedPlaylistIndex = -1;
 
 
-        // NEW: global tile lists + indexes for search + f-key mapping
+        // Global tile lists + indexes for search + f-key mapping
         private readonly List<TileMeta> _allTileMetas = new();                // every tile across all tabs
         private readonly Dictionary<Key, TileMeta> _hotkeyMap = new();        // Key.F1..Key.F12 -> clip
 
@@ -78,7 +77,7 @@ namespace BroadcastPlayout
 
         // Overlap SFX playbacks: Start/Stop are fine for ReferenceCount; PlayCount needs successful start.
         private readonly Dictionary<SfxPlayback, SfxLogContext> _sfxLog = new();
-        // Map normalized WAV paths -> original source paths
+        // Map original source paths -> normalized WAV paths
         private readonly Dictionary<string, string> _normalizedBySourceFull
             = new(StringComparer.OrdinalIgnoreCase);
 
@@ -145,7 +144,7 @@ namespace BroadcastPlayout
 
 
 
-            // 🔔 update check (BOOT) — unlicensed or licensed
+            // update check (BOOT) — unlicensed or licensed
             Loaded += (_, __) =>
             {
                 Dispatcher.BeginInvoke(new Action(async () =>
@@ -262,7 +261,7 @@ namespace BroadcastPlayout
 
             SystemSoundController.Apply(_settings.MuteWindowsSystemSounds);
 
-            // ✅ Apply transport visibility:
+            // Apply transport visibility:
             // - No saved layout at boot: hidden
             // - Saved layout exists at boot: use saved setting
             bool hasSavedLayout =
@@ -936,7 +935,7 @@ namespace BroadcastPlayout
                 return;
             }
 
-            // NEW: F1–F12 -> global hotkeys (ignore when typing in a textbox)
+            // F1–F12 -> global hotkeys (ignore when typing in a textbox)
             if (!_suppressHotkeys &&
                 Keyboard.Modifiers == ModifierKeys.None &&
                 Keyboard.FocusedElement is not TextBoxBase &&

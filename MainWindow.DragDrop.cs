@@ -18,8 +18,7 @@ namespace BroadcastPlayout
     List<TileMeta> targets)
         {
             // No gain editing for Library tab clips
-            if (string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase))
                 return;
 
             // Gain items are separated from whatever the caller already added to the menu.
@@ -94,8 +93,7 @@ namespace BroadcastPlayout
         private void AddRenameMenuItemsToContextMenu(ContextMenu cm, TileMeta meta, List<TileMeta> targets)
         {
             // No rename support for Library tab clips
-            if (string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase))
                 return;
 
             cm.Items.Add(new Separator());
@@ -382,8 +380,8 @@ namespace BroadcastPlayout
             var pos = e.GetPosition(null);
             var diff = pos - _dragStart;
 
-            // A drag starts only when both axes are under the threshold check fails, that is, when
-            // either axis reaches the system minimum, so ordinary clicks do not start drags.
+            // A drag starts only once either axis reaches the system minimum, so ordinary clicks
+            // do not start drags.
             if (Math.Abs(diff.X) < SystemParameters.MinimumHorizontalDragDistance &&
                 Math.Abs(diff.Y) < SystemParameters.MinimumVerticalDragDistance)
                 return;
@@ -603,7 +601,7 @@ namespace BroadcastPlayout
             var tab = _layout.Tabs.FirstOrDefault(t => string.Equals(t.Name, tabName, StringComparison.OrdinalIgnoreCase));
             if (tab?.Clips == null) return -1;
 
-            // Layout paths are stored RELATIVE to the .cpt (MakeRelative)
+            // Layout paths are stored RELATIVE to the audio root (MakeRelative)
             // So we must compare RELATIVE -> RELATIVE, not RELATIVE -> FULL.
             var wantedRel = MakeRelative(fullPath); // converts full path -> relative if root matches
             // A path that cannot be made relative never matches a stored clip.

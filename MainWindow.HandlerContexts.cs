@@ -26,8 +26,16 @@ namespace BroadcastPlayout
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private sealed partial class bd
+        // The state that PlaySfxFile's stop handlers share for one SFX play: the window, the
+        // tile, and the cached end-of-play action.
+        private sealed class SfxTileState
         {
+            public MainWindow window;
+
+            public MainWindow.TileMeta meta;
+
+            public System.Action endedAction;
+
             internal void OnSfxPlaybackEnded()
             {
                 // The guard keeps the count from going below zero if more end notifications arrive
@@ -41,7 +49,7 @@ namespace BroadcastPlayout
                 // stays until it reaches 0.
                 if (meta.SfxPlayingCount == 0)
                 {
-                    nm.ClearSfxGlow(meta);
+                    window.ClearSfxGlow(meta);
                 }
             }
 
@@ -55,7 +63,7 @@ namespace BroadcastPlayout
 
             public NAudio.Wave.AudioFileReader reader;
 
-            public MainWindow.bd tileState;
+            public MainWindow.SfxTileState tileState;
 
             public System.Action stopSegmentTimerAction;
 
@@ -70,17 +78,15 @@ namespace BroadcastPlayout
             /// </summary>
             internal void OnPlaybackStopped(object sender, NAudio.Wave.StoppedEventArgs e)
             {
-                System.Action action;
                 if (sfx.SegmentTimer != null)
                 {
-                    Dispatcher timerDispatcher = tileState.nm.Dispatcher;
+                    Dispatcher timerDispatcher = tileState.window.Dispatcher;
                     System.Action stopTimer = stopSegmentTimerAction;
                     if (stopTimer == null)
                     {
                         // The delegate is created once and cached, so repeated stop events reuse
                         // the same Action instead of allocating a new one each time.
-                        stopSegmentTimerAction = action = new System.Action(StopSegmentTimer);
-                        stopTimer = action;
+                        stopTimer = stopSegmentTimerAction = new System.Action(StopSegmentTimer);
                     }
                     // Stopping and clearing the timer is posted rather than done here because a
                     // DispatcherTimer belongs to the UI thread.
@@ -89,30 +95,29 @@ namespace BroadcastPlayout
                 // The active list is also read from the UI thread, so removal happens under the
                 // shared lock; after this the segment watch sees the clip as gone and stops its
                 // own timer.
-                lock (tileState.nm._sfxLock)
+                lock (tileState.window._sfxLock)
                 {
-                    _ = tileState.nm._activeSfx.Remove(sfx);
+                    _ = tileState.window._activeSfx.Remove(sfx);
                 }
                 if (tileState.meta != null)
                 {
-                    Dispatcher tileDispatcher = tileState.nm.Dispatcher;
-                    System.Action endTile = tileState.nn;
+                    Dispatcher tileDispatcher = tileState.window.Dispatcher;
+                    System.Action endTile = tileState.endedAction;
                     if (endTile == null)
                     {
-                        tileState.nn = action = new System.Action(tileState.np);
-                        endTile = action;
+                        endTile = tileState.endedAction = new System.Action(tileState.OnSfxPlaybackEnded);
                     }
                     _ = tileDispatcher.BeginInvoke(endTile, System.Array.Empty<object>());
                 }
                 // Logged after the clip has left the active list, so the log entry reflects a
                 // playback that is already finished.
-                tileState.nm.SfxLog_NoteStopped(sfx, "Stopped");
+                tileState.window.SfxLog_NoteStopped(sfx, "Stopped");
                 if (tileState.meta != null)
                 {
                     // A tile with no clip id still announces its stop, with an empty value after
                     // CLIPID=.
                     string clipId = tileState.meta.ClipId ?? "";
-                    tileState.nm.PublishRemoteEvent("SFX STOPPED CLIPID=" + clipId);
+                    tileState.window.PublishRemoteEvent("SFX STOPPED CLIPID=" + clipId);
                 }
                 // Each disposal is wrapped on its own so that a failure in the output cannot keep
                 // the reader from being released. This handler is the last user of both objects.
@@ -169,8 +174,8 @@ namespace BroadcastPlayout
                 // If the clip has already left the active list, it was stopped elsewhere and its
                 // output may already be disposed, so only the timer is stopped.
                 bool active;
-                lock (stopContext.tileState.nm._sfxLock)
-                    active = stopContext.tileState.nm._activeSfx.Contains(stopContext.sfx);
+                lock (stopContext.tileState.window._sfxLock)
+                    active = stopContext.tileState.window._activeSfx.Contains(stopContext.sfx);
                 if (!active)
                 {
                     try
@@ -649,7 +654,7 @@ namespace BroadcastPlayout
                 _ = items.Add(new Separator());
                 // A looping setting can only be saved for a single tile that belongs to a real
                 // tab, not to the library.
-                state.canPersistLoop = state.targets.Count == 1 && !string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase) && !string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase);
+                state.canPersistLoop = state.targets.Count == 1 && !string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase);
                 state.loopClip = new MenuItem
                 {
                     Header = state.canPersistLoop ? "Loop Clip" : "Loop Clip (single saved-tab clip only)",
@@ -665,7 +670,7 @@ namespace BroadcastPlayout
                 MenuItem clearMarks = new()
                 {
                     Header = state.targets.Count <= 1 ? "Clear IN/OUT Marks" : $"Clear IN/OUT Marks ({state.targets.Count})",
-                    IsEnabled = state.targets.Any(MainWindow.ag.le ?? (MainWindow.ag.le = new(MainWindow.ag.kl.lz)))
+                    IsEnabled = state.targets.Any(m => m.InPoint.HasValue || m.OutPoint.HasValue)
                 };
                 clearMarks.Click += new RoutedEventHandler(state.OnClearMarksClick);
                 _ = items.Add(clearMarks);

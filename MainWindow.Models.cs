@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Threading.Tasks; // ✅ required for Task.Run / UI invoke
+using System.Threading.Tasks; // required for Task.Run / UI invoke
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -15,7 +15,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 
-using Microsoft.Win32; // ✅ SaveFileDialog / OpenFileDialog
+using Microsoft.Win32; // SaveFileDialog / OpenFileDialog
 using NAudio.Codecs;
 using NAudio.Wave;
 using WinForms = System.Windows.Forms;
@@ -71,7 +71,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private static readonly string[] AudioExtensions = new[] { ".wav", ".mp3" };
     // ============================================================
-    // THEME (SAFE GLOBAL STUDIO STYLE)
+    // THEME (GLOBAL STUDIO STYLE)
     // ============================================================
 
     private static readonly Brush TileBg =
@@ -195,7 +195,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         new SolidColorBrush(Color.FromRgb(0xFF, 0xC6, 0x5C));
 
     // ============================================================
-    // NORMALIZED SUFFIX CLEANER (STUDIO PRESERVED)
+    // NORMALIZED SUFFIX CLEANER
     // ============================================================
 
     private static readonly Regex _normSuffixRx =
@@ -353,8 +353,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         public string SourceTabName { get; }   // original tab (for Library context menu + highlight)
         public double GainDb { get; set; } = 0.0; // -24.0 .. +24.0 dB (per-tile gain memory)
 
-        public bool LoopClip { get; set; } = false;   // ✅ per-clip looping flag
-        public Border? LoopBadge { get; set; }        // ✅ "∞ LOOP" UI badge (optional)
+        public bool LoopClip { get; set; } = false;   // per-clip looping flag
+        public Border? LoopBadge { get; set; }        // "∞ LOOP" UI badge (optional)
         public bool IsMissing { get; set; } = false;
 
         public Border? SessionPlaysBadge { get; set; }
@@ -373,8 +373,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         /// </summary>
         public int SfxPlayingCount { get; set; } = 0;
         public ClipItem? SourceClipItem { get; set; }
-        public Image? MissingOverlayImage { get; set; }   // ✅ "MISSING FILE" stamp image
-        public Border? MissingDimOverlay { get; set; }    // ✅ dim overlay for missing tiles
+        public Image? MissingOverlayImage { get; set; }   // "MISSING FILE" stamp image
+        public Border? MissingDimOverlay { get; set; }    // dim overlay for missing tiles
         /// <summary>
         /// Glow visibility saved before effect playback changed it, so it can be restored
         /// afterwards.
@@ -406,7 +406,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         public TextBlock? CueBadgeText { get; set; }
         public TimeSpan? InPoint { get; set; }
         public TimeSpan? OutPoint { get; set; }
-        public string? NormalizedPath { get; set; }   // ✅ converted file path
+        public string? NormalizedPath { get; set; }   // converted file path
         /// <summary>
         /// Also checks that the file exists, so a normalized path that has been deleted or moved
         /// makes playback fall back to the original.
@@ -476,7 +476,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         [JsonPropertyName("alias")]
         public string? Alias { get; set; }
 
-        // ✅ stable id
+        // stable id
         [JsonPropertyName("clipId")]
         public string? ClipId { get; set; }
 

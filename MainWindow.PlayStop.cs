@@ -222,7 +222,7 @@ namespace BroadcastPlayout
       _uiTimer.Start();
       // Deferred to render priority so the meter hosts have their laid-out ActualWidth before the
       // markers are placed.
-      Dispatcher.BeginInvoke(new Action(UpdateVuReferenceMarkers), DispatcherPriority.Render, System.Array.Empty<object>());
+      Dispatcher.BeginInvoke(new Action(UpdateVuReferenceMarkers), DispatcherPriority.Render);
       UpdateTransportButtons();
     }
 
@@ -422,13 +422,10 @@ namespace BroadcastPlayout
       if (ReferenceEquals(_currentPlayingMeta, meta))
         return;
 
-      if (ReferenceEquals(_currentPlayingMeta, meta))
-        return;
-
       var (bg, br) = GetTaggedNormalBrushes(meta.ColorTag);
       meta.Card.Background = bg;
       meta.Card.BorderBrush = br;
-      meta.Card.BorderThickness = new Thickness(1);
+      meta.Card.BorderThickness = new Thickness(NormalBorderThickness);
 
       ApplySelectionVisualIfNeeded(meta);
       // The colour tag is written back to the model each time the tile returns to normal.
@@ -443,7 +440,7 @@ namespace BroadcastPlayout
         return;
       meta.Card.Background = TileBgHover;
       meta.Card.BorderBrush = TileBorderHover;
-      meta.Card.BorderThickness = new Thickness(1);
+      meta.Card.BorderThickness = new Thickness(NormalBorderThickness);
       ApplySelectionVisualIfNeeded(meta);
       meta.Card.CornerRadius = new CornerRadius(12);
     }

@@ -30,7 +30,7 @@ namespace BroadcastPlayout
             // skips it outright when licensed.
             int maxClipsAllowed = _license.IsLicensed ? int.MaxValue : _license.MaxClips;
 
-            // ✅ DEDUPE CLIPS ONCE (by canonical source path)
+            // DEDUPE CLIPS ONCE (by canonical source path)
             var src = tabLayout.Clips ?? new List<ClipItem>();
             var dedup = new Dictionary<string, ClipItem>(StringComparer.OrdinalIgnoreCase);
 
@@ -161,7 +161,7 @@ namespace BroadcastPlayout
         {
             if (string.IsNullOrWhiteSpace(name)) return name;
 
-            // 1) Standard v19+ suffix like: __NORM_3840x1944_60fps_200M
+            // 1) Standard suffix like: __NORM_3840x1944_60fps_200M
             var m = _normSuffixRx.Match(name);
             // m.Index > 0 keeps names that consist only of the suffix, so a title never ends up
             // empty. For example, "Intro__NORM_3840x1944_60fps_200M" becomes "Intro".
@@ -186,7 +186,7 @@ namespace BroadcastPlayout
             baseName = StripNormalizedSuffix(baseName);
 
             var dur = GetDurationSafe(fullPath);
-            var dur0 = dur ?? TimeSpan.Zero;
+            var fullDuration = dur ?? TimeSpan.Zero;
 
             // Minutes are total minutes, so hours fold in. For example, 75 s gives "01:15" and
             // 3725 s gives "62:05".
@@ -219,7 +219,7 @@ namespace BroadcastPlayout
                 CornerRadius = new CornerRadius(8),
                 Background = TileBg,
                 BorderBrush = TileBorder,
-                BorderThickness = new Thickness(1),
+                BorderThickness = new Thickness(NormalBorderThickness),
                 Padding = new Thickness(0),
                 SnapsToDevicePixels = true
             };
@@ -283,7 +283,7 @@ namespace BroadcastPlayout
             System.Windows.Controls.Grid.SetColumn(idxText, 1);
             contentRow.Children.Add(idxText);
 
-            // ✅ Title = bold + larger + NOT vertically cut off
+            // Title = bold + larger + NOT vertically cut off
             var nameText = new System.Windows.Controls.TextBlock
             {
                 Text = baseName,
@@ -299,7 +299,7 @@ namespace BroadcastPlayout
             contentRow.Children.Add(nameText);
 
             // In/Out + Loop badges (hidden by default)
-            var clipBadge = new System.Windows.Controls.TextBlock
+            var clipBadgeText = new System.Windows.Controls.TextBlock
             {
                 Text = "✂ IN/OUT",
                 Foreground = System.Windows.Media.Brushes.White,
@@ -318,7 +318,7 @@ namespace BroadcastPlayout
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Visibility = Visibility.Collapsed,
                 IsHitTestVisible = false,
-                Child = clipBadge
+                Child = clipBadgeText
             };
             System.Windows.Controls.Grid.SetColumn(clipBadgeContainer, 3);
             contentRow.Children.Add(clipBadgeContainer);
@@ -528,7 +528,7 @@ namespace BroadcastPlayout
             btnGrid.Children.Add(cueGlowBorder);
             btnGrid.Children.Add(card);
 
-            // ✅ Missing overlays must be INSIDE the same Grid and ON TOP
+            // Missing overlays must be INSIDE the same Grid and ON TOP
             var dimMissing = new System.Windows.Controls.Border
             {
                 Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(140, 0, 0, 0)),
@@ -557,11 +557,11 @@ namespace BroadcastPlayout
             // Meta
             var meta = new TileMeta(fullPath, sourceTabName, card, onAirBadge, progressTrack, progressFill)
             {
-                FullDuration = dur0,
+                FullDuration = fullDuration,
                 DurationBadge = durContainer,
                 DurationText = durText,
                 ClipBadge = clipBadgeContainer,
-                ClipBadgeText = clipBadge,
+                ClipBadgeText = clipBadgeText,
                 CueBadge = cueBadge,
                 CueBadgeText = cueBadgeText,
                 CueGlowBorder = cueGlowBorder,
@@ -597,8 +597,8 @@ namespace BroadcastPlayout
 
             meta.ClipId = clipId;
             // Restore per-clip session play count (persists across tab switches/rebuilds)
-            meta.SessionPlayCount = (!string.IsNullOrWhiteSpace(meta.ClipId) && _sessionPlayCounts.TryGetValue(meta.ClipId, out var c)) ? c : 0;
-            // ✅ Store host button so highlight logic works even when tile isn't realized yet
+            meta.SessionPlayCount = (!string.IsNullOrWhiteSpace(meta.ClipId) && _sessionPlayCounts.TryGetValue(meta.ClipId, out var playCount)) ? playCount : 0;
+            // Store host button so highlight logic works even when tile isn't realized yet
             meta.HostButton = btn;
             btn.Content = btnGrid;
 
@@ -616,7 +616,7 @@ namespace BroadcastPlayout
                         // the wrong clip's hotkey.
                         var layoutClip = layoutTab.Clips.FirstOrDefault(c =>
                             string.Equals(c.ClipId, meta.ClipId, StringComparison.OrdinalIgnoreCase));
-                        // ✅ If no clip matches the ClipId, fall back to matching by the *file path*
+                        // If no clip matches the ClipId, fall back to matching by the *file path*
                         if (layoutClip == null)
                         {
                             // cp is canonicalised the same way as the layout paths, so the

@@ -102,8 +102,6 @@ namespace BroadcastPlayout
 
             try
             {
-                handle = null;
-
                 handle = _engine!.PlayFile(
                     filePath,
                     gainDb: (float)ClampGainDb(metaTag?.GainDb ?? 0.0),
@@ -183,7 +181,7 @@ namespace BroadcastPlayout
 
             // Clip label
             string label =
-                ((clickedButton.Tag as TileMeta) is TileMeta m2) ? GetTileDisplayName(m2) :
+                (clickedButton.Tag is TileMeta m2) ? GetTileDisplayName(m2) :
                 (System.IO.Path.GetFileNameWithoutExtension(filePath) ?? "Clip");
 
             NowPlayingText.Text = label ?? "";
@@ -422,7 +420,7 @@ namespace BroadcastPlayout
             if (inL >= _vuLeftPeakHold)
             {
                 _vuLeftPeakHold = inL;
-                _vuLeftHoldUntilUtc = now.AddMilliseconds(500);
+                _vuLeftHoldUntilUtc = now.AddMilliseconds(PeakHoldMs);
             }
             else if (now > _vuLeftHoldUntilUtc)
             {
@@ -432,7 +430,7 @@ namespace BroadcastPlayout
             if (inR >= _vuRightPeakHold)
             {
                 _vuRightPeakHold = inR;
-                _vuRightHoldUntilUtc = now.AddMilliseconds(500);
+                _vuRightHoldUntilUtc = now.AddMilliseconds(PeakHoldMs);
             }
             else if (now > _vuRightHoldUntilUtc)
             {

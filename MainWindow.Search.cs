@@ -133,7 +133,7 @@ namespace BroadcastPlayout
                     // consume the cue so it doesn't retrigger
                     SetCuedTile(null);
 
-                    // Make the cued clip actually play next (curated playlist-building behavior)
+                    // Make the cued clip actually play next
                     PlayFile(GetPlaybackPath(next), next.HostButton!);
                     return;
                 }
@@ -189,7 +189,7 @@ namespace BroadcastPlayout
                     if (!string.IsNullOrWhiteSpace(pv))
                     {
                         if (File.Exists(pv))
-                            return pv; // ✅ only accept if file exists
+                            return pv; // only accept if file exists
                     }
                 }
             }
@@ -204,7 +204,7 @@ namespace BroadcastPlayout
             if (string.IsNullOrWhiteSpace(p))
                 return "";
 
-            // ✅ Don't validate here – missing file should flow into PlayFile()
+            // Don't validate here – missing file should flow into PlayFile()
             return p;
         }
 
@@ -293,9 +293,7 @@ namespace BroadcastPlayout
 
                 _stopRequested = true;
 
-                var (ms, steps) = GetTileStopFade();
-                int fadeMs = ms;
-                int fadeSteps = steps;
+                var (fadeMs, fadeSteps) = GetTileStopFade();
 
                 // Each step waits at least 1 ms. Example: 300 ms over 10 steps gives 30 ms per
                 // step.
@@ -860,7 +858,7 @@ namespace BroadcastPlayout
             {
                 // Up to 4 SFX may overlap. Reaching 4 evicts the oldest, index 0, to make room for
                 // the new one.
-                if (_activeSfx.Count < 4)
+                if (_activeSfx.Count < MaxSimultaneousSfx)
                     return;
 
                 oldest = _activeSfx[0];

@@ -23,7 +23,7 @@ namespace BroadcastPlayout
             var meta = clickedButton.Tag as TileMeta;
             // The tile's own path is used only for logging. playPath stays the path passed in and
             // is the file actually opened.
-            string sampleRatePath = meta?.FilePath ?? filePath;
+            string sourcePath = meta?.FilePath ?? filePath;
 
             string playPath = filePath; // keep identity stable
 
@@ -217,7 +217,7 @@ namespace BroadcastPlayout
                     PublishRemoteEvent($"SFX STARTED CLIPID={clipId} NAME=\"{name}\"");
                 }
 
-                SfxLog_NoteStarted(sfx, meta, sampleRatePath, playPath, reader.TotalTime, playTime);
+                SfxLog_NoteStarted(sfx, meta, sourcePath, playPath, reader.TotalTime, playTime);
             }
             catch (Exception ex)
             {
@@ -439,7 +439,7 @@ namespace BroadcastPlayout
                     if (ReferenceEquals(_currentPlayingMeta, meta)) return;
 
                     meta.Card.BorderBrush = TileBorder;
-                    meta.Card.BorderThickness = new Thickness(1);
+                    meta.Card.BorderThickness = new Thickness(NormalBorderThickness);
                     meta.Card.Effect = null;
                 }
             }
@@ -492,14 +492,14 @@ namespace BroadcastPlayout
             // than three parts, or a last token under 4 characters, leaves the name whole.
             if (parts.Length >= 3)
             {
-                var a = parts[^2];
-                var b = parts[^1];
+                var category = parts[^2];
+                var stamp = parts[^1];
 
-                bool catLike = a.Equals("C", StringComparison.OrdinalIgnoreCase)
-                            || a.Equals("N", StringComparison.OrdinalIgnoreCase)
-                            || a.StartsWith("N-", StringComparison.OrdinalIgnoreCase);
+                bool catLike = category.Equals("C", StringComparison.OrdinalIgnoreCase)
+                            || category.Equals("N", StringComparison.OrdinalIgnoreCase)
+                            || category.StartsWith("N-", StringComparison.OrdinalIgnoreCase);
 
-                bool stampLike = b.Length >= 4; // timestamp
+                bool stampLike = stamp.Length >= 4; // timestamp
                 if (catLike && stampLike)
                     return string.Join("__", parts.Take(parts.Length - 2));
             }

@@ -8,29 +8,6 @@ namespace BroadcastPlayout
 {
     public partial class MainWindow
     {
-        // The state that PlaySfxFile's stop handlers share for one SFX play: the window, the
-        // tile, and the cached end-of-play action.
-        private sealed partial class bd
-        {
-            public MainWindow nm;
-
-            public MainWindow.TileMeta meta;
-
-            public System.Action nn;
-
-            internal void np() => OnSfxPlaybackEnded();
-        }
-
-        // Cached predicate: does a tile carry an IN or an OUT mark?
-        private sealed class ag
-        {
-            public static readonly ag kl = new();
-
-            public static System.Func<MainWindow.TileMeta, bool> le;
-
-            internal bool lz(MainWindow.TileMeta m) => m.InPoint.HasValue || m.OutPoint.HasValue;
-        }
-
         private List<TileMeta> GetSelectedMetasInCurrentTab()
         {
             string tabName = GetSelectedTabName() ?? "";

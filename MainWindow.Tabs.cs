@@ -803,8 +803,8 @@ namespace BroadcastPlayout
             _allTileMetas.Clear();
             // The list is copied before iterating, so a refresh that changes _layout.Tabs does not
             // break the loop.
-            var names = _layout.Tabs.ToList();
-            foreach (var t in names)
+            var layoutTabs = _layout.Tabs.ToList();
+            foreach (var t in layoutTabs)
             {
                 if (string.IsNullOrWhiteSpace(t.Name)) continue;
                 if (string.Equals(t.Name, LibraryTabName, StringComparison.OrdinalIgnoreCase)) continue;

@@ -18,8 +18,6 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using TabCardColor = System.Windows.Media.Color;
-using TabCardSize = System.Windows.Size;
 using WpfSize = System.Windows.Size;
 using static System.Net.Mime.MediaTypeNames;
 using Path = System.IO.Path;
@@ -376,7 +374,7 @@ namespace BroadcastPlayout
                             cm.Items.Clear();
 
                             var loopItem = new MenuItem { Header = "Loop" };
-                            loopItem.Click += (____, ___) =>
+                            loopItem.Click += (_, __) =>
                             {
                                 if (_programHandle != null)
                                     _programHandle.LoopEnabled = !_programHandle.LoopEnabled;
@@ -507,10 +505,10 @@ namespace BroadcastPlayout
 
                     // A persisted normalized path that resolves to an existing file overrides the
                     // same-run mapping set above.
-                    var persist = clip?.NormalizedPath;
-                    if (!string.IsNullOrWhiteSpace(persist))
+                    var persistedNorm = clip?.NormalizedPath;
+                    if (!string.IsNullOrWhiteSpace(persistedNorm))
                     {
-                        var relNorm = CanonRel(persist);
+                        var relNorm = CanonRel(persistedNorm);
                         if (!string.IsNullOrWhiteSpace(relNorm))
                         {
                             var full = ResolvePath(relNorm);
@@ -706,8 +704,7 @@ namespace BroadcastPlayout
             try
             {
                 var rel = relOrFull.Replace('/', '\\');
-                var combined = Path.Combine(_audioRootPath, rel);
-                return combined;
+                return Path.Combine(_audioRootPath, rel);
             }
             catch
             {
@@ -824,8 +821,8 @@ namespace BroadcastPlayout
                 return;
             }
 
-            var statusNow = IsProgramPlayingNow();
-            var hasNow = statusNow && !string.IsNullOrWhiteSpace(_currentlyPlayingPath);
+            var programPlaying = IsProgramPlayingNow();
+            var hasNow = programPlaying && !string.IsNullOrWhiteSpace(_currentlyPlayingPath);
 
             // --- PLAYLIST CLICK HANDLING ---
             if (!string.Equals(meta.SourceTabName, LibraryTabName, StringComparison.OrdinalIgnoreCase))
@@ -938,8 +935,8 @@ namespace BroadcastPlayout
             _programHandle = null; 
             
             // SFX tabs must NEVER use Play #1 path
-            var stName = ((clickedButton.Tag as TileMeta)?.SourceTabName);
-            if (IsSfxTabName(stName))
+            var sourceTab = ((clickedButton.Tag as TileMeta)?.SourceTabName);
+            if (IsSfxTabName(sourceTab))
             {
                 PlaySfxFile(filePath, clickedButton);
                 return;
@@ -991,7 +988,7 @@ namespace BroadcastPlayout
                 _segmentEnd = _reader.TotalTime;
                 _segmentActive = false;
 
-                if (((clickedButton.Tag as TileMeta) is { } meta))
+                if (clickedButton.Tag is TileMeta meta)
                 {
                     var inPt = meta.InPoint ?? TimeSpan.Zero;
                     // Trim points are clamped to the file length. An Out at or before In falls
@@ -1024,8 +1021,8 @@ namespace BroadcastPlayout
                 // Per-clip gain is converted from dB to linear; with no tile, gain is unity.
                 _programVolume = new VolumeSampleProvider(_reader.ToSampleProvider());
 
-                if (((clickedButton.Tag as TileMeta) is { } meta2))
-                    _programVolume.Volume = DbToLinear(meta2.GainDb);
+                if (clickedButton.Tag is TileMeta gainMeta)
+                    _programVolume.Volume = DbToLinear(gainMeta.GainDb);
                 else
                     _programVolume.Volume = 1.0f;
 
@@ -1100,8 +1097,7 @@ namespace BroadcastPlayout
                 ?? _currentlyPlayingTabName;                     // fallback
 
             // current logic to mark which tab is playing
-            var meta3 = (clickedButton.Tag as TileMeta);
-            _currentlyPlayingTabName = meta3?.SourceTabName;
+            _currentlyPlayingTabName = (clickedButton.Tag as TileMeta)?.SourceTabName;
 
             HighlightPlayingTile(clickedButton);
 
@@ -1110,8 +1106,8 @@ namespace BroadcastPlayout
                 RefreshTileVisual(_currentPlayingMeta);
 
             string name;
-            if (clickedButton?.Tag is TileMeta meta4)
-                name = GetTileDisplayName(meta4);
+            if (clickedButton?.Tag is TileMeta displayMeta)
+                name = GetTileDisplayName(displayMeta);
             else
                 name = Path.GetFileNameWithoutExtension(filePath) ?? "Clip";
 

@@ -155,7 +155,7 @@ namespace BroadcastPlayout
 		private bool IsPaused => IsProgramPausedNow();
 
 		// ==========================
-		// ✅ New global transport (NO mode dropdown)
+		// Global transport (NO mode dropdown)
 		// ==========================
 		private void PausePlayback()
 		{
@@ -251,7 +251,7 @@ namespace BroadcastPlayout
 			StartPlaylistAt(tabName, Math.Max(0, Math.Min(startIndex, tab.Clips.Count - 1)));
 		}
 		// ==========================
-		// ✅ Transport button handlers (new global behavior)
+		// Transport button handlers
 		// ==========================
 		private void TransportPlay_Click(object sender, RoutedEventArgs e)
 		{
@@ -456,12 +456,12 @@ namespace BroadcastPlayout
 			if (IsSelected(meta))
 			{
 				meta.Card.BorderBrush = SelectedBorderBrush;
-				meta.Card.BorderThickness = new Thickness(2);
+				meta.Card.BorderThickness = new Thickness(SelectedBorderThickness);
 				return;
 			}
 
 			// not selected, not playing -> normal border
-			meta.Card.BorderThickness = new Thickness(1);
+			meta.Card.BorderThickness = new Thickness(NormalBorderThickness);
 		}
 
 		// Make the visuals follow state (click-select vs play)
@@ -509,7 +509,7 @@ namespace BroadcastPlayout
 				// Only clear this one tile’s hover glow when it goes to normal; a selected tile
 				// keeps the thick border the selection step gave it.
 				meta.Card.Effect = null;
-				meta.Card.BorderThickness = new Thickness(IsSelected(meta) ? 2 : 1);
+				meta.Card.BorderThickness = new Thickness(IsSelected(meta) ? SelectedBorderThickness : NormalBorderThickness);
 			}
 		}
 		private string GetDemoShowMarkerPath()

@@ -96,7 +96,7 @@ namespace BroadcastPlayout
             Action? onPlaybackEnded = null)
         {
             var handle = new PlaybackHandle(this, filePath, gainDb, startAt, stopAt, onPlaybackEnded);
-            _mixer.AddMixerInput((ISampleProvider)handle);
+            _mixer.AddMixerInput(handle);
             return handle;
         }
 

@@ -31,8 +31,8 @@ public static class WaveformBuilder
         int ch = reader.WaveFormat.Channels;
         int sr = reader.WaveFormat.SampleRate;
 
-        long totalSamplesFrames = reader.Length / 4;
-        long totalFrames = (ch > 0) ? (totalSamplesFrames / ch) : totalSamplesFrames;
+        long totalSamples = reader.Length / 4;
+        long totalFrames = (ch > 0) ? (totalSamples / ch) : totalSamples;
         if (totalFrames <= 0)
             return new WaveformData();
 

@@ -590,7 +590,7 @@ public event Action<double>? HoverXChanged;
             // Prefer pill drag
             var target = HitTestPills(p);
 
-            // Fallback: line drag (existing behavior)
+            // Fallback: line drag
             if (target == DragTarget.None)
                 target = HitTestMarker(p.X);
 
@@ -731,7 +731,7 @@ public event Action<double>? HoverXChanged;
             const double pad = 4;
 
             double pillW = ft.Width + pad * 2;
-            double pillH2 = ft.Height + pad * 2;
+            double pillH = ft.Height + pad * 2;
 
             // pill anchored near the top, offset to the right a bit
             double px = x + 6;
@@ -741,7 +741,7 @@ public event Action<double>? HoverXChanged;
             if (px + pillW > rect.Width) px = x - 6 - pillW;
             if (px < 0) px = 0;
 
-            var r = new Rect(px, py, pillW, pillH2);
+            var r = new Rect(px, py, pillW, pillH);
             dc.DrawRoundedRectangle(new SolidColorBrush(color), null, r, 6, 6);
 
             dc.DrawText(ft, new Point(px + pad, py + pad));

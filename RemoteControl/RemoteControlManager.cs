@@ -80,9 +80,9 @@ namespace BroadcastPlayout.RemoteControl
             var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return null;
 
-            var cmd0 = parts[0].Trim().ToUpperInvariant();
+            var verb = parts[0].Trim().ToUpperInvariant();
 
-            switch (cmd0)
+            switch (verb)
             {
                 case "PING":
                     return new TriggerCommand(TriggerCommandType.Ping);

@@ -30,48 +30,48 @@ namespace BroadcastPlayout.RemoteControl
                     }
 
                 case TriggerCommandType.Stop:
-                    if (!_host.Stop(out var err1))
-                        return TriggerResult.Fail(err1);
+                    if (!_host.Stop(out var stopErr))
+                        return TriggerResult.Fail(stopErr);
                     return TriggerResult.Success("STOP");
 
                 case TriggerCommandType.StopAll:
-                    if (!_host.StopAll(out var err2))
-                        return TriggerResult.Fail(err2);
+                    if (!_host.StopAll(out var stopAllErr))
+                        return TriggerResult.Fail(stopAllErr);
                     return TriggerResult.Success("STOPALL");
 
                 case TriggerCommandType.Pause:
-                    if (!_host.Pause(out var err3))
-                        return TriggerResult.Fail(err3);
+                    if (!_host.Pause(out var pauseErr))
+                        return TriggerResult.Fail(pauseErr);
                     return TriggerResult.Success("PAUSE");
 
                 case TriggerCommandType.Resume:
-                    if (!_host.Resume(out var err4))
-                        return TriggerResult.Fail(err4);
+                    if (!_host.Resume(out var resumeErr))
+                        return TriggerResult.Fail(resumeErr);
                     return TriggerResult.Success("RESUME");
 
                 case TriggerCommandType.Next:
-                    if (!_host.Next(out var err5))
-                        return TriggerResult.Fail(err5);
+                    if (!_host.Next(out var nextErr))
+                        return TriggerResult.Fail(nextErr);
                     return TriggerResult.Success("NEXT");
 
                 case TriggerCommandType.Previous:
-                    if (!_host.Previous(out var err6))
-                        return TriggerResult.Fail(err6);
+                    if (!_host.Previous(out var previousErr))
+                        return TriggerResult.Fail(previousErr);
                     return TriggerResult.Success("PREVIOUS");
 
                 case TriggerCommandType.PlaylistGo:
-                    if (!_host.PlaylistGo(out var err7))
-                        return TriggerResult.Fail(err7);
+                    if (!_host.PlaylistGo(out var playlistGoErr))
+                        return TriggerResult.Fail(playlistGoErr);
                     return TriggerResult.Success("PLAYLIST GO");
 
                 case TriggerCommandType.PlaylistNext:
-                    if (!_host.PlaylistNext(out var err8))
-                        return TriggerResult.Fail(err8);
+                    if (!_host.PlaylistNext(out var playlistNextErr))
+                        return TriggerResult.Fail(playlistNextErr);
                     return TriggerResult.Success("PLAYLIST NEXT");
 
                 case TriggerCommandType.PlaylistPrevious:
-                    if (!_host.PlaylistPrevious(out var err9))
-                        return TriggerResult.Fail(err9);
+                    if (!_host.PlaylistPrevious(out var playlistPreviousErr))
+                        return TriggerResult.Fail(playlistPreviousErr);
                     return TriggerResult.Success("PLAYLIST PREVIOUS");
 
                 case TriggerCommandType.Status:
