@@ -21,8 +21,8 @@ namespace BroadcastPlayout
 
             // ---- Basic info ----
             AppNameText.Text = "Broadcast Playout";
-            VersionText.Text = $"Version {AboutMy.AppVersion} • Build {AboutMy.GitSha} • {AboutMy.BuildTimeUtc}";
-            AuthorText.Text = $"Developed by {AboutMy.Author}";
+            VersionText.Text = $"Version {BuildInfo.AppVersion} • Build {BuildInfo.GitSha} • {BuildInfo.BuildTimeUtc}";
+            AuthorText.Text = $"Developed by {BuildInfo.Author}";
             MachineIdText.Text = MachineId.GetMachineId();
 
             // ---- Links ----
@@ -84,14 +84,14 @@ namespace BroadcastPlayout
 
             // 2) Commit copy (found by walking up)
             var repoCopy = FindFileUpwards(fileName, maxLevels: 12);
-            // Whitespace-only files count as absent, so the next candidate is tried.
+            // A null path means no parent folder holds the file.
             if (!string.IsNullOrWhiteSpace(repoCopy) && File.Exists(repoCopy))
                 return File.ReadAllText(repoCopy);
 
             return null;
         }
 
-        private void SetComputerUpdateBanner(bool show, Color color)
+        private void SetUpdateBanner(bool show, Color color)
         {
             // Hidden means nothing else is changed; the text is only built when the banner is
             // shown.
@@ -99,8 +99,8 @@ namespace BroadcastPlayout
 
             if (!show) return;
 
-            var local = AboutMy.AppVersion;
-            var remote = AboutMy.RemoteVersion;
+            var local = BuildInfo.AppVersion;
+            var remote = BuildInfo.RemoteVersion;
 
             NewVersionBanner.Text =
                 $"New version available: {remote} (you have {local}) • Click to view release";
@@ -142,8 +142,7 @@ namespace BroadcastPlayout
 
             if (!string.IsNullOrWhiteSpace(hidden))
             {
-                var empty = new FlowDocumentMD(new Paragraph(new Run(""))) { FontSize = 12 };
-                return empty;
+                return new FlowDocumentMD(new Paragraph(new Run(""))) { FontSize = 12 };
             }
 
             // Candidates are tried in order and the first non-empty file is used.
@@ -154,11 +153,10 @@ namespace BroadcastPlayout
                     return MarkdownToFlowDocument(md, file);
             }
 
-            var fallback = new FlowDocumentMD(new Paragraph(new Run("No doc found.")))
+            return new FlowDocumentMD(new Paragraph(new Run("No doc found.")))
             {
                 FontSize = 12
             };
-            return fallback;
         }
 
         private FlowDocumentMD MarkdownToFlowDocument(string md, string? fileName = null)

@@ -149,7 +149,7 @@ namespace BroadcastPlayout
                 CornerRadius = new CornerRadius(12),
                 Background = TileBg,
                 BorderBrush = TileBorder,
-                BorderThickness = new Thickness(1),
+                BorderThickness = new Thickness(NormalBorderThickness),
                 Padding = new Thickness(12),
                 SnapsToDevicePixels = true
             };
