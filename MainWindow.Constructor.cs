@@ -450,7 +450,6 @@ namespace BroadcastPlayout
 
 
 
-            // Call LOAD UP
             UpdateShowTitle();
             ContentRendered += (_, __) => ApplyRemoteControlFromSettings();
         }
